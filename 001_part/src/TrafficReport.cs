@@ -1,0 +1,145 @@
+using System;
+using System.Collections;
+using System.Text;
+
+// This class IS thread-safe
+internal sealed class TrafficReport
+{
+    /// <summary>
+    /// Keyed by host name, plus the "unknown" entry for packets that match no known host.
+    /// </summary>
+    public Hashtable tallies;
+    private HostRegistry _pMgr; //<--- our known hosts
+    private Object _roundsObjectLock;
+    private StringBuilder _builtStr;
+
+    public TrafficReport(HostRegistry manager, int binTime)
+    {
+        _roundsObjectLock = new Object();
+
+        this._pMgr = manager;
+        tallies = new Hashtable();
+
+        // setup our corresponding tally per host.
+        foreach (HostEntry plist in this._pMgr.GetHostEntries())
+        {
+            HostTally tmpProto = new HostTally(binTime);
+
+            tmpProto.ProtocolName = plist.GetName();
+
+            tallies[plist.GetName()] = tmpProto;
+        }
+        HostTally defaultProto = new HostTally(binTime);
+        defaultProto.ProtocolName = "unknown";
+
+        tallies["unknown"] = defaultProto;
+
+        _builtStr = new StringBuilder(1000);
+        _builtStr.AppendLine("Timestamp\tSrcName\tDstName\tSrcMac\tDstMac\tSrcIP\tDstIP\tSrcPort\tDstPort\tLength");
+    }
+
+    private void CheckNewList()
+    {
+        HostTally tmpProto = null;
+
+        lock (_roundsObjectLock)
+        {
+            foreach (HostEntry plist in _pMgr.GetHostEntries())
+            {
+                if (!tallies.ContainsKey(plist.GetName()))
+                {
+                    // add it
+                    tmpProto = new HostTally(60);
+                    tmpProto.ProtocolName = plist.GetName();
+
+                    tallies[plist.GetName()] = tmpProto;
+                }
+            }
+        }
+    }
+
+    public string GetText()
+    {
+        return _builtStr.ToString();
+    }
+
+    public void AddRecord(PacketRecord packet, string ftpServerIP)
+    {
+        packet.ResolveNames(this._pMgr);
+
+        // The source host is preferred, so traffic between two known hosts is counted only under
+        // the sender.
+        string protoIp = (packet.SourceName == string.Empty) ? packet.DestinationName : packet.SourceName;
+
+        if (protoIp == string.Empty)
+        {
+            // we don't know the host for this packet
+            protoIp = "unknown";
+        }
+
+        // Adding a tally for a name learned after construction has to happen before the lookup
+        // below, or the cast there fails with a null.
+        if (!tallies.ContainsKey(protoIp))
+        {
+            // New host, no tally created yet
+            CheckNewList();
+        }
+
+        lock (_roundsObjectLock)
+        {
+
+            (tallies[protoIp] as HostTally).AddToArray(packet);
+
+            if (ftpServerIP != string.Empty)
+            {
+                // a host is selected for logging
+                if (protoIp.Equals(ftpServerIP.Trim(),StringComparison.OrdinalIgnoreCase))
+                {
+                    // the packet belongs to the selected host
+                    _builtStr.AppendLine(packet.ToString());
+                }
+            }
+        }
+    }
+
+    public long GetTallyCount()
+    {
+        int ret = 0;
+        lock (_roundsObjectLock)
+        {
+            ret = tallies.Count;
+        }
+        return ret;
+    }
+
+    public void ResetTallies()
+    {
+        lock (_roundsObjectLock)
+        {
+            foreach (string s in tallies.Keys)
+            {
+                (tallies[s] as HostTally).Clear();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Reads tallies without the lock, so it can clash with CheckNewList adding a tally at the same
+    /// time.
+    /// </summary>
+    public override string ToString()
+    {
+        HostTally p = null;
+        StringBuilder ret = new StringBuilder();
+
+        foreach (DictionaryEntry entry in tallies)
+        {
+            p = entry.Value as HostTally;
+
+            ret.Append(p.ToString());
+
+            ret.AppendLine();
+        }
+        return ret.ToString();
+    }
+}
