@@ -165,27 +165,27 @@ internal sealed class PacketCaptureProcessor
 
         if (null != ethernetPacket)
         {
-            sourceMac = ethernetPacket.SourceHwAddress.ToString();
-            destMac = ethernetPacket.DestinationHwAddress.ToString();
+            sourceMac = ethernetPacket.SourceHardwareAddress.ToString();
+            destMac = ethernetPacket.DestinationHardwareAddress.ToString();
         }
 
         // Handle multiple cases
-        PacketDotNet.TcpPacket tcpPacket = PacketDotNet.TcpPacket.GetEncapsulated(parsedPacket);
+        PacketDotNet.TcpPacket tcpPacket = parsedPacket.Extract<PacketDotNet.TcpPacket>();
         // TCP is tried first, so the match order decides which protocol code a packet gets.
         if (null != tcpPacket)
         {
             // TCP Case
-            PacketDotNet.IpPacket ipOutPacket = (PacketDotNet.IpPacket)((PacketDotNet.Packet)(tcpPacket)).ParentPacket;
+            PacketDotNet.IPPacket ipOutPacket = (PacketDotNet.IPPacket)((PacketDotNet.Packet)(tcpPacket)).ParentPacket;
             // The protocol code chooses the CounterMatrix column; here TCP is 1, ICMP 3, ARP 0,
             // UDP 2 and IGMP 4.
             newStatPacket.Assign(arrivalTime, "TCP", sourceMac, destMac, ipOutPacket.SourceAddress.ToString(),
             ipOutPacket.DestinationAddress.ToString(), tcpPacket.SourcePort, tcpPacket.DestinationPort,
-            ((PacketDotNet.Packet)tcpPacket).BytesHighPerformance.Length, 1);
+            ((PacketDotNet.Packet)tcpPacket).BytesSegment.Length, 1);
 
             return newStatPacket;
         }
 
-        PacketDotNet.ICMPv4Packet icmpv4Packet = PacketDotNet.ICMPv4Packet.GetEncapsulated(parsedPacket);
+        PacketDotNet.IcmpV4Packet icmpv4Packet = parsedPacket.Extract<PacketDotNet.IcmpV4Packet>();
         if (null != icmpv4Packet)
         {
             // ICMPv4 case
@@ -195,46 +195,46 @@ internal sealed class PacketCaptureProcessor
             return newStatPacket;
         }
 
-        PacketDotNet.ICMPv6Packet icmpv6Packet = PacketDotNet.ICMPv6Packet.GetEncapsulated(parsedPacket);
+        PacketDotNet.IcmpV6Packet icmpv6Packet = parsedPacket.Extract<PacketDotNet.IcmpV6Packet>();
         if (null != icmpv6Packet)
         {
             // ICMPv6 case
             newStatPacket.Assign(arrivalTime, "ICMP", sourceMac, destMac, string.Empty,
-            string.Empty, 0, 0, ((PacketDotNet.Packet)icmpv6Packet).BytesHighPerformance.Length, 3);
+            string.Empty, 0, 0, ((PacketDotNet.Packet)icmpv6Packet).BytesSegment.Length, 3);
 
             return newStatPacket;
         }
 
-        PacketDotNet.ARPPacket arpPacket = PacketDotNet.ARPPacket.GetEncapsulated(parsedPacket);
+        PacketDotNet.ArpPacket arpPacket = parsedPacket.Extract<PacketDotNet.ArpPacket>();
         if (null != arpPacket)
         {
             // ARP Packet case
             newStatPacket.Assign(arrivalTime, "ARP", sourceMac, destMac, arpPacket.SenderProtocolAddress.ToString(),
-            arpPacket.TargetProtocolAddress.ToString(), 0, 0, ((PacketDotNet.Packet)arpPacket).BytesHighPerformance.Length, 0);
+            arpPacket.TargetProtocolAddress.ToString(), 0, 0, ((PacketDotNet.Packet)arpPacket).BytesSegment.Length, 0);
 
             return newStatPacket;
         }
 
-        PacketDotNet.UdpPacket udpPacket = PacketDotNet.UdpPacket.GetEncapsulated(parsedPacket);
+        PacketDotNet.UdpPacket udpPacket = parsedPacket.Extract<PacketDotNet.UdpPacket>();
         if (null != udpPacket)
         {
             // UDP packet case
-            PacketDotNet.IpPacket ipOutPacket = (PacketDotNet.IpPacket)((PacketDotNet.Packet)(udpPacket)).ParentPacket;
+            PacketDotNet.IPPacket ipOutPacket = (PacketDotNet.IPPacket)((PacketDotNet.Packet)(udpPacket)).ParentPacket;
             newStatPacket.Assign(arrivalTime, "UDP", sourceMac, destMac, ipOutPacket.SourceAddress.ToString(),
             ipOutPacket.DestinationAddress.ToString(), udpPacket.SourcePort, udpPacket.DestinationPort,
-            ((PacketDotNet.Packet)udpPacket).BytesHighPerformance.Length, 2);
+            ((PacketDotNet.Packet)udpPacket).BytesSegment.Length, 2);
 
             return newStatPacket;
         }
 
-        PacketDotNet.IGMPv2Packet igmpPacket = PacketDotNet.IGMPv2Packet.GetEncapsulated(parsedPacket);
+        PacketDotNet.IgmpV2Packet igmpPacket = parsedPacket.Extract<PacketDotNet.IgmpV2Packet>();
         if (null != igmpPacket)
         {
             // IGMP Case
-            PacketDotNet.IpPacket ipOutPacket = (PacketDotNet.IpPacket)((PacketDotNet.Packet)(igmpPacket)).ParentPacket;
+            PacketDotNet.IPPacket ipOutPacket = (PacketDotNet.IPPacket)((PacketDotNet.Packet)(igmpPacket)).ParentPacket;
 
             newStatPacket.Assign(arrivalTime, "IGMP", sourceMac, destMac, ipOutPacket.SourceAddress.ToString(),
-            ipOutPacket.DestinationAddress.ToString(), 0, 0, ((PacketDotNet.Packet)igmpPacket).BytesHighPerformance.Length, 4);
+            ipOutPacket.DestinationAddress.ToString(), 0, 0, ((PacketDotNet.Packet)igmpPacket).BytesSegment.Length, 4);
 
             return newStatPacket;
         }

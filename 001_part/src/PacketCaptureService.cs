@@ -7,6 +7,7 @@ using System.Management;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using parsercmd;
 
 internal static class PacketCaptureService
 {
@@ -76,9 +77,9 @@ internal static class PacketCaptureService
 
 	private static int licenseMode = 2;
 
-	private static SharpPcap.WinPcap.WinPcapDeviceList deviceList;
+	private static SharpPcap.LibPcap.LibPcapLiveDeviceList deviceList;
 
-	private static SharpPcap.WinPcap.WinPcapDevice device;
+	private static SharpPcap.LibPcap.LibPcapLiveDevice device;
 
 	private static RSACryptoServiceProvider rsa;
 
@@ -171,11 +172,8 @@ internal static class PacketCaptureService
 		PacketCaptureService.device.OnPacketArrival += new SharpPcap.PacketArrivalEventHandler(PacketCaptureService.OnPacketArrival);
 		// Promiscuous mode is needed because the card carries the guests' traffic, not only frames
 		// addressed to the host; the 1000 ms read timeout lets the capture loop notice a stop
-		// request.
-		PacketCaptureService.device.Open(SharpPcap.DeviceMode.Promiscuous, 1000);
-		// The kernel buffer is set only after Open, because the driver handle must exist first;
-		// 52428800 bytes is 50 MiB.
-		PacketCaptureService.device.KernelBufferSize = 52428800u;
+		// request. The capture buffer of 52428800 bytes is 50 MiB.
+		PacketCaptureService.device.Open(new SharpPcap.DeviceConfiguration { Mode = SharpPcap.DeviceModes.Promiscuous, ReadTimeout = 1000, BufferSize = 52428800 });
 		// Capture starts last, after Writer and all worker threads exist, because OnPacketArrival
 		// enqueues into Writer at once.
 		PacketCaptureService.device.StartCapture();
@@ -304,9 +302,9 @@ internal static class PacketCaptureService
 			PacketCaptureService.Log.af(StringTable.gf(1247163023) + ex.Message, StringTable.gf(1247165086));
 		}
 	}
-	private static void OnPacketArrival(object sender, SharpPcap.CaptureEventArgs e)
+	private static void OnPacketArrival(object sender, SharpPcap.PacketCapture e)
 	{
-		PacketCaptureService.Writer.Enqueue(e.Packet);
+		PacketCaptureService.Writer.Enqueue(e.GetPacket());
 	}
 
 	private static void WriteReport()
@@ -714,16 +712,17 @@ internal static class PacketCaptureService
 			}
 			else if (PacketCaptureService.actionType == StringTable.gf(1247162504))
 			{
-				string option1 = IniFile.ax(PacketCaptureService.rulesFile, StringTable.gf(1247162540));
-				string option2 = IniFile.ax(PacketCaptureService.rulesFile, StringTable.gf(1247162719));
-				string option3 = IniFile.ax(PacketCaptureService.rulesFile, StringTable.gf(1247162702));
-				string option4 = IniFile.ax(PacketCaptureService.rulesFile, StringTable.gf(1247162744));
-				string option5 = IniFile.ax(PacketCaptureService.rulesFile, StringTable.gf(1247162737));
-				string option6 = IniFile.ax(PacketCaptureService.rulesFile, StringTable.gf(1247162732));
-				string option7 = IniFile.ax(PacketCaptureService.rulesFile, StringTable.gf(1247162643));
+				string option1 = IniFile.ReadValueFromFile(PacketCaptureService.rulesFile, StringTable.gf(1247162540));
+				string option2 = IniFile.ReadValueFromFile(PacketCaptureService.rulesFile, StringTable.gf(1247162719));
+				string option3 = IniFile.ReadValueFromFile(PacketCaptureService.rulesFile, StringTable.gf(1247162702));
+				string option4 = IniFile.ReadValueFromFile(PacketCaptureService.rulesFile, StringTable.gf(1247162744));
+				string option5 = IniFile.ReadValueFromFile(PacketCaptureService.rulesFile, StringTable.gf(1247162737));
+				string option6 = IniFile.ReadValueFromFile(PacketCaptureService.rulesFile, StringTable.gf(1247162732));
+				string option7 = IniFile.ReadValueFromFile(PacketCaptureService.rulesFile, StringTable.gf(1247162643));
 				// Only option3 and option8 get the host and GiB substituted. The other rule values
 				// are passed on as read.
-				string option8 = IniFile.ax(PacketCaptureService.rulesFile, StringTable.gf(1247162630), StringTable.gf(1247162685));
+				string option8 = IniFile.ReadValueFromFile(PacketCaptureService.rulesFile, StringTable.gf(1247162630));
+				if (option8 == string.Empty) option8 = StringTable.gf(1247162685);
 				option3 = option3.Replace(StringTable.gf(1247162503), total.Host).Replace(StringTable.gf(1247162547), text3);
 				option8 = option8.Replace(StringTable.gf(1247162503), total.Host).Replace(StringTable.gf(1247162547), text3);
 				summary = StringTable.gf(1247162668) + option1 + StringTable.gf(1247162660) + option2 + StringTable.gf(1247164685) + option4 + StringTable.gf(1247164685) + option3 + StringTable.gf(1247164790);
@@ -818,19 +817,19 @@ internal static class PacketCaptureService
 		}
 		else
 		{
-			PacketCaptureService.reportDirectory = IniFile.ax(PacketCaptureService.settingsFile, StringTable.gf(1247164122));
+			PacketCaptureService.reportDirectory = IniFile.ReadValueFromFile(PacketCaptureService.settingsFile, StringTable.gf(1247164122));
 			if (PacketCaptureService.reportDirectory == string.Empty)
 			{
 				PacketCaptureService.reportDirectory = AppDomain.CurrentDomain.BaseDirectory + StringTable.gf(1247163986);
 			}
-			PacketCaptureService.interfaceName = StringTable.gf(1247164106) + IniFile.ax(PacketCaptureService.settingsFile, StringTable.gf(1247164101));
-			PacketCaptureService.licenseName = IniFile.ax(PacketCaptureService.settingsFile, StringTable.gf(1247164149));
-			PacketCaptureService.licenseKey = IniFile.ax(PacketCaptureService.settingsFile, StringTable.gf(1247164131));
+			PacketCaptureService.interfaceName = StringTable.gf(1247164106) + IniFile.ReadValueFromFile(PacketCaptureService.settingsFile, StringTable.gf(1247164101));
+			PacketCaptureService.licenseName = IniFile.ReadValueFromFile(PacketCaptureService.settingsFile, StringTable.gf(1247164149));
+			PacketCaptureService.licenseKey = IniFile.ReadValueFromFile(PacketCaptureService.settingsFile, StringTable.gf(1247164131));
 			if (PacketCaptureService.licenseKey == string.Empty)
 			{
 				PacketCaptureService.licenseKey = StringTable.gf(1247164012);
 			}
-			string text2 = IniFile.ax(PacketCaptureService.settingsFile, StringTable.gf(1247164051));
+			string text2 = IniFile.ReadValueFromFile(PacketCaptureService.settingsFile, StringTable.gf(1247164051));
 			if (text2 == string.Empty)
 			{
 				// An empty mode key sets licenseMode to 3. The field's initializer value of 2
@@ -841,22 +840,22 @@ internal static class PacketCaptureService
 			{
 				int.TryParse(text2, out PacketCaptureService.licenseMode);
 			}
-			text = IniFile.ax(PacketCaptureService.settingsFile, StringTable.gf(1247164033));
+			text = IniFile.ReadValueFromFile(PacketCaptureService.settingsFile, StringTable.gf(1247164033));
 			if (text != string.Empty)
 			{
 				int.TryParse(text, out PacketCaptureService.reportInterval);
 			}
-			text = IniFile.ax(PacketCaptureService.settingsFile, StringTable.gf(1247164075));
+			text = IniFile.ReadValueFromFile(PacketCaptureService.settingsFile, StringTable.gf(1247164075));
 			if (text != string.Empty)
 			{
 				int.TryParse(text, out PacketCaptureService.bufferSize);
 			}
-			text = IniFile.ax(PacketCaptureService.settingsFile, StringTable.gf(1247164250));
+			text = IniFile.ReadValueFromFile(PacketCaptureService.settingsFile, StringTable.gf(1247164250));
 			if (text != string.Empty)
 			{
 				int.TryParse(text, out PacketCaptureService.quotaGigabytes);
 			}
-			text = IniFile.ax(PacketCaptureService.settingsFile, StringTable.gf(1247164233));
+			text = IniFile.ReadValueFromFile(PacketCaptureService.settingsFile, StringTable.gf(1247164233));
 			// The action text is split at the first separator: the type comes before it and the
 			// command after it.
 			int num = text.IndexOf(StringTable.gf(1247162660));
@@ -870,22 +869,22 @@ internal static class PacketCaptureService
 				PacketCaptureService.actionCommand = AppDomain.CurrentDomain.BaseDirectory + StringTable.gf(1247163977);
 				PacketCaptureService.actionType = StringTable.gf(1247162514);
 			}
-			text = IniFile.ax(PacketCaptureService.settingsFile, StringTable.gf(1247164285));
+			text = IniFile.ReadValueFromFile(PacketCaptureService.settingsFile, StringTable.gf(1247164285));
 			if (text != string.Empty)
 			{
 				int.TryParse(text, out PacketCaptureService.vmAction);
 			}
-			text = IniFile.ax(PacketCaptureService.settingsFile, StringTable.gf(1247164263));
+			text = IniFile.ReadValueFromFile(PacketCaptureService.settingsFile, StringTable.gf(1247164263));
 			if (text != string.Empty)
 			{
 				int.TryParse(text, out PacketCaptureService.checkMode);
 			}
-			text = IniFile.ax(PacketCaptureService.settingsFile, StringTable.gf(1247164171));
+			text = IniFile.ReadValueFromFile(PacketCaptureService.settingsFile, StringTable.gf(1247164171));
 			if (text != string.Empty)
 			{
 				PacketCaptureService.filter = text.Trim();
 			}
-			text = IniFile.ax(PacketCaptureService.settingsFile, StringTable.gf(1247164217));
+			text = IniFile.ReadValueFromFile(PacketCaptureService.settingsFile, StringTable.gf(1247164217));
 			if (text != string.Empty)
 			{
 				// The prefix is cleaned so it can be part of a file name. Tabs become '-'.
@@ -906,7 +905,7 @@ internal static class PacketCaptureService
 		PacketCaptureService.Log.af(StringTable.gf(1247163439) + PacketCaptureService.licenseMode.ToString(), StringTable.gf(1247165086));
 		PacketCaptureService.Log.af(StringTable.gf(1247163607) + PacketCaptureService.filter, StringTable.gf(1247165086));
 	}
-	private static void LogDevice(SharpPcap.WinPcap.WinPcapDevice candidate)
+	private static void LogDevice(SharpPcap.LibPcap.LibPcapLiveDevice candidate)
 	{
 		// The address list is rebuilt for each candidate, so after the loop it holds the addresses
 		// of the last device logged.
@@ -934,9 +933,9 @@ internal static class PacketCaptureService
 	}
 	private static void SelectDevice()
 	{
-		PacketCaptureService.deviceList = SharpPcap.WinPcap.WinPcapDeviceList.Instance;
+		PacketCaptureService.deviceList = SharpPcap.LibPcap.LibPcapLiveDeviceList.Instance;
 		PacketCaptureService.device = null;
-		foreach (SharpPcap.WinPcap.WinPcapDevice candidate in PacketCaptureService.deviceList)
+		foreach (SharpPcap.LibPcap.LibPcapLiveDevice candidate in PacketCaptureService.deviceList)
 		{
 			PacketCaptureService.LogDevice(candidate);
 			// The first device whose interface name equals the configured name is used; the loop

@@ -13,6 +13,7 @@ using System.IO;
 using System.Management;
 using Microsoft.Virtualization.Client.Management;
 using System.Management.Automation;
+using parsercmd;
 
 namespace ConfigBwH
 {
@@ -866,9 +867,9 @@ namespace ConfigBwH
         /// Runs on SharpPcap's capture thread. The counter changes under _lock because
         /// btnCheckSwitch_Click resets it from the UI thread.
         /// </summary>
-        void device_OnPacketArrival(object sender, SharpPcap.CaptureEventArgs e)
+        void device_OnPacketArrival(object sender, SharpPcap.PacketCapture e)
         {
-            if (e.Packet != null)
+            if (e.GetPacket() != null)
             {
                 lock (_lock)
                 {
@@ -962,7 +963,7 @@ namespace ConfigBwH
                         dev_check.OnPacketArrival += new SharpPcap.PacketArrivalEventHandler(device_OnPacketArrival);
                         // Promiscuous mode with a 1000 ms read timeout, so traffic addressed to
                         // other hosts on the switch is counted too.
-                        dev_check.Open(SharpPcap.DeviceMode.Promiscuous, 1000);
+                        dev_check.Open(new SharpPcap.DeviceConfiguration { Mode = SharpPcap.DeviceModes.Promiscuous, ReadTimeout = 1000 });
 
                         dev_check.StartCapture();
 

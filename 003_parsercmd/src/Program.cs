@@ -85,9 +85,9 @@ namespace parsercmd
                     s = args[i].Trim().ToLower();
 
                     // This is a substring test, so "-h", "-?", "/h" and "/?" all match, and so do
-                    // fragments such as "h" or an empty argument. The break stops reading later
+                    // fragments such as "h" or an empty argument. The help is shown and the break stops reading later
                     // arguments, but any dates given earlier are still validated below.
-                    if ("-h -? /h /?".IndexOf(s) != -1) { break; }
+                    if ("-h -? /h /?".IndexOf(s) != -1) { ShowHelp(); break; }
 
                     // Each argument is tested against every switch by substring. A repeated switch
                     // overwrites the earlier value.
@@ -591,7 +591,7 @@ namespace parsercmd
         /// </summary>
         static void DrawReportAll()
         {
-            String png_file = opt_path_report + "\\report-png-all-" + DateTime.Now.ToString("ddMMyyyyHHmmss") + ".png";
+            String png_file = Path.Combine(opt_path_report, "report-png-all-" + DateTime.Now.ToString("ddMMyyyyHHmmss") + ".png");
 
             var list_bars = new ZedGraph.PointPairList();
             var vds_name_bars = new ZedGraph.PointPairList();
@@ -672,7 +672,7 @@ namespace parsercmd
         /// </summary>
         static void DrawReportByVDS()
         {
-            String png_file = opt_path_report + "\\report-png-{0}-" + DateTime.Now.ToString("ddMMyyyyHHmm") + ".png";
+            String png_file = Path.Combine(opt_path_report, "report-png-{0}-" + DateTime.Now.ToString("ddMMyyyyHHmm") + ".png");
             String last_vds_name = "";
             int cnt = 1;
             var list_bars = new ZedGraph.PointPairList();
