@@ -33,6 +33,8 @@ public class CaptureServiceTests : IDisposable
             + " && ip netns exec bwtest ip link set t0p address 00:15:5d:00:00:01"
             + " && ip addr add 10.210.0.1/24 dev 1247164106t0 && ip link set 1247164106t0 up"
             + " && ip netns exec bwtest ip addr add 10.210.0.2/24 dev t0p && ip netns exec bwtest ip link set t0p up");
+        // The programs take the device list SharpPcap keeps, made before this device existed.
+        SharpPcap.LibPcap.LibPcapLiveDeviceList.Instance.Refresh();
     }
 
     public void Dispose()
