@@ -722,7 +722,10 @@ internal static class PacketCaptureService
 				// Only option3 and option8 get the host and GiB substituted. The other rule values
 				// are passed on as read.
 				string option8 = IniFile.ReadValueFromFile(PacketCaptureService.rulesFile, StringTable.gf(1247162630));
-				if (option8 == string.Empty) option8 = StringTable.gf(1247162685);
+				if (option8 == string.Empty)
+				{
+					option8 = StringTable.gf(1247162685);
+				}
 				option3 = option3.Replace(StringTable.gf(1247162503), total.Host).Replace(StringTable.gf(1247162547), text3);
 				option8 = option8.Replace(StringTable.gf(1247162503), total.Host).Replace(StringTable.gf(1247162547), text3);
 				summary = StringTable.gf(1247162668) + option1 + StringTable.gf(1247162660) + option2 + StringTable.gf(1247164685) + option4 + StringTable.gf(1247164685) + option3 + StringTable.gf(1247164790);
