@@ -85,8 +85,9 @@ namespace parsercmd
                     s = args[i].Trim().ToLower();
 
                     // This is a substring test, so "-h", "-?", "/h" and "/?" all match, and so do
-                    // fragments such as "h" or an empty argument. The help is shown and the break stops reading later
-                    // arguments, but any dates given earlier are still validated below.
+                    // fragments such as "h" or an empty argument. The help is shown and the break
+                    // stops reading later arguments, but any dates given earlier are still
+                    // validated below.
                     if ("-h -? /h /?".IndexOf(s) != -1) { ShowHelp(); break; }
 
                     // Each argument is tested against every switch by substring. A repeated switch
