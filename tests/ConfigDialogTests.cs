@@ -42,7 +42,12 @@ public class ConfigDialogTests : IDisposable
 
     private T Get<T>(string name)
     {
-        return (T)typeof(FrmMain).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        return Get<T>(form, name);
+    }
+
+    private static T Get<T>(FrmMain target, string name)
+    {
+        return (T)typeof(FrmMain).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
     }
 
     private void Open()
@@ -233,13 +238,13 @@ public class ConfigDialogTests : IDisposable
         FrmMain again = new FrmMain();
         again.Show();
         Application.DoEvents();
-        foreach (ListViewItem item in ((ListView)typeof(FrmMain).GetField("lstNic", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(again)).Items)
+        foreach (ListViewItem item in Get<ListView>(again, "lstNic").Items)
         {
             item.Selected = false;
         }
         string message = null;
         WhenModal(box => { message = MessageText(box); box.Close(); });
-        ((Button)typeof(FrmMain).GetField("btnOK", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(again)).PerformClick();
+        Get<Button>(again, "btnOK").PerformClick();
 
         Assert.Equal("Please select interface!", message);
         Assert.True(again.Visible);
