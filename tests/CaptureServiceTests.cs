@@ -115,13 +115,11 @@ public class CaptureServiceTests : IDisposable
         return ip;
     }
 
-    private static PacketCaptureProcessor Processor(HostRegistry registry, List<RawCapture> frames)
+    private static void Feed(PacketCaptureProcessor writer, List<RawCapture> frames)
     {
-        PacketCaptureProcessor writer = new PacketCaptureProcessor(registry, 60, new AutoResetEvent(false), 65535);
         frames.ForEach(writer.Enqueue);
         writer.Flush(true);
         writer.ProcessPending();
-        return writer;
     }
 
     private static List<RawCapture> Frames()
@@ -336,7 +334,8 @@ public class CaptureServiceTests : IDisposable
     [Fact]
     public void Tally_ClassesEachFrameUnderItsHostAndDirection()
     {
-        PacketCaptureProcessor writer = Processor(Vm1Registry(), Frames());
+        PacketCaptureProcessor writer = new PacketCaptureProcessor(Vm1Registry(), 60, new AutoResetEvent(false), 65535);
+        Feed(writer, Frames());
 
         string bin = DateTime.Now.ToString("HH") + ":00";
         string text = writer.ToString();
@@ -356,9 +355,7 @@ public class CaptureServiceTests : IDisposable
 
         Binder.az(registry, null);
         UdpPacket udp = new UdpPacket(1000, 2000);
-        writer.Enqueue(Frame("00155D000003", "0A0000000001", Ip(udp, ProtocolType.Udp)));
-        writer.Flush(true);
-        writer.ProcessPending();
+        Feed(writer, new List<RawCapture> { Frame("00155D000003", "0A0000000001", Ip(udp, ProtocolType.Udp)) });
 
         Assert.Contains("vm3\toutput\t", writer.ToString());
     }
@@ -368,9 +365,7 @@ public class CaptureServiceTests : IDisposable
     {
         PacketCaptureProcessor writer = new PacketCaptureProcessor(Vm1Registry(), 60, new AutoResetEvent(false), 65535);
         writer.SetFilter("VM1");
-        Frames().ForEach(writer.Enqueue);
-        writer.Flush(true);
-        writer.ProcessPending();
+        Feed(writer, Frames());
 
         string[] lines = writer.GetReportText().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
         Assert.Equal(4, lines.Length);
