@@ -134,6 +134,14 @@ public class ConfigDialogTests : IDisposable
         Assert.DoesNotContain("00155D000010", Get<TextBox>("txtInfo").Text);
         Assert.Equal("none", Get<Label>("lblSwitch").Text);
         Assert.Equal("0", Get<Label>("lblVDS").Text);
+
+        // A device without a MAC is shown as well.
+        Select("any");
+
+        Assert.Equal("any", Get<ListView>("lstNic").SelectedItems[0].SubItems[1].Text);
+        Assert.DoesNotContain("127.0.0.1", Get<TextBox>("txtInfo").Text);
+        Assert.Equal("none", Get<Label>("lblSwitch").Text);
+        Assert.Equal("0", Get<Label>("lblVDS").Text);
     }
 
     [Fact]

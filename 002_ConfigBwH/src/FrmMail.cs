@@ -119,6 +119,7 @@ namespace ConfigBwH
             this.txtBody.TabIndex = 7;
             this.txtSmtpPass.UseSystemPasswordChar = true;
             this.txtBody.Multiline = true;
+            this.txtBody.AcceptsReturn = true;
             this.txtBody.ScrollBars = System.Windows.Forms.ScrollBars.Vertical;
             this.btnOK.DialogResult = System.Windows.Forms.DialogResult.OK;
             this.btnOK.Location = new System.Drawing.Point(314, 320);

@@ -707,7 +707,7 @@ namespace ConfigBwH
         private void GetVdsByNic_forWin2012_R2(PcapInterface pint)
         {
             string nic_id_name = pint.Name;
-            string mac = pint.MacAddress.ToString();
+            string mac = pint.MacAddress?.ToString() ?? "";
 
             if (!string.IsNullOrEmpty(mac))
             {
