@@ -334,8 +334,10 @@ public class CaptureServiceTests : IDisposable
     [Fact]
     public void Tally_ClassesEachFrameUnderItsHostAndDirection()
     {
-        PacketCaptureProcessor writer = new PacketCaptureProcessor(Vm1Registry(), 60, new AutoResetEvent(false), 65535);
-        Feed(writer, Frames());
+        PacketCaptureProcessor writer = new PacketCaptureProcessor(Vm1Registry(), 60);
+        List<RawCapture> frames = Frames();
+        frames.Insert(0, new RawCapture(LinkLayers.Ethernet, new PosixTimeval(), new byte[60]));
+        Feed(writer, frames);
 
         string bin = DateTime.Now.ToString("HH") + ":00";
         string text = writer.ToString();
@@ -350,7 +352,7 @@ public class CaptureServiceTests : IDisposable
     {
         HostRegistry registry = new HostRegistry();
         Binder.az(registry, null);
-        PacketCaptureProcessor writer = new PacketCaptureProcessor(registry, 60, new AutoResetEvent(false), 65535);
+        PacketCaptureProcessor writer = new PacketCaptureProcessor(registry, 10, new AutoResetEvent(false), 65535);
         WriteHost("vm;vm3;Running\nnic;vm3;Network Adapter;00155D000003;External\n");
 
         Binder.az(registry, null);
@@ -358,6 +360,8 @@ public class CaptureServiceTests : IDisposable
         Feed(writer, new List<RawCapture> { Frame("00155D000003", "0A0000000001", Ip(udp, ProtocolType.Udp)) });
 
         Assert.Contains("vm3\toutput\t", writer.ToString());
+        TrafficReport report = (TrafficReport)Field(typeof(PacketCaptureProcessor), writer, "_statisticsRetriever");
+        Assert.Equal(144, ((HostTally)report.tallies["vm3"]).GetRoundsCount());
     }
 
     [Fact]
@@ -369,7 +373,7 @@ public class CaptureServiceTests : IDisposable
 
         string[] lines = writer.GetReportText().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
         Assert.Equal(4, lines.Length);
-        Assert.StartsWith("Timestamp\tSrcName", lines[0]);
+        Assert.StartsWith("Timestamp\tSrcName\tDstName\tProtocol\tSrcMac", lines[0]);
         Assert.Contains("\tvm1\t\tUDP\t00155D000001\t", lines[1]);
         Assert.DoesNotContain("ARP", string.Join("\n", lines));
     }

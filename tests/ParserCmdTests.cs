@@ -88,7 +88,8 @@ public class ParserCmdTests : IDisposable
     [Fact]
     public void HtmlSeparate_WritesOneFilePerServer()
     {
-        Run("-s=01-12-2026 -e=04-12-2026 -a=logs -r=separate");
+        Directory.Move(Path.Combine(dir, "logs"), Path.Combine(dir, "bw-logs"));
+        Run("-s=01-12-2026 -e=04-12-2026 -l=reports -a=bw-logs -r=separate");
 
         string[] files = Reports("report-html-*.html");
         Assert.Equal(2, files.Length);
@@ -140,10 +141,12 @@ public class ParserCmdTests : IDisposable
         File.WriteAllText(Path.Combine(dir, "option.ini"), "LogFolder=" + Path.Combine(dir, "other") + "\r\n");
         WriteLog("other", "bw031226.log", "vm3\tinput\t01:00\tARP:0\tTCP:1048576\tUDP:0\tICMP:0\tIGMP:0");
         WriteLog("other", "bw051226.log", "vm4\tinput\t01:00\tARP:0\tTCP:1048576\tUDP:0\tICMP:0\tIGMP:0");
+        WriteLog("other", "bwnotes.log", "x");
 
         string output = Run("-s=01-12-2026 -e=04-12-2026 -f=csv");
 
         Assert.Contains("Found logs: 1", output);
+        Assert.DoesNotContain("Error", output);
         string[] csv = File.ReadAllLines(Reports("report-csv-all-*.csv").Single());
         Assert.Equal(new[] { "VDS;Date;Input(mega);Output(mega);Total(mega)", "vm3;03-12-2026;1;0;1" }, csv);
     }

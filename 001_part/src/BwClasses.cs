@@ -101,14 +101,9 @@ internal sealed class HostRegistry
                     break;
                 }
             }
-        }
-        // The search and the insert take the lock separately, so two registrations with the same
-        // new name at the same moment can both add an entry.
-        if (null == pList)
-        {
-            // add enitre list
-            lock (_protocolObjectLock)
+            if (null == pList)
             {
+                // add enitre list
                 _protocolLists.Add(newList);
 
                 foreach (string filter in newList.GetAddresses())
@@ -118,12 +113,9 @@ internal sealed class HostRegistry
                     _protocolFilterTable[filter] = newList.GetName();
                 }
             }
-        }
-        else
-        {
-            // merge
-            lock(_protocolObjectLock)
+            else
             {
+                // merge
                 foreach (string filter in newList.GetAddresses())
                 {
                     pList.AddAddress(filter);
@@ -175,7 +167,8 @@ internal sealed class HostRegistry
         string thestring = string.Empty;
 
         // Overwrites protocollists.txt in the working directory, one "name:addr,addr" line per
-        // host, and reads the list without taking the lock.
+        // host, holding the lock so no registration changes the list meanwhile.
+        lock (_protocolObjectLock)
         using (StreamWriter streamOut = new StreamWriter(filetosave))
         {
             foreach (object ol in this._protocolLists)

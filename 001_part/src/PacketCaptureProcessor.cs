@@ -103,9 +103,9 @@ internal sealed class PacketCaptureProcessor
                     // swap our queues
                     _secondPacketQueue = _firstPacketsQueue;
                 }
-                // _packetsEvent is null unless a handle was passed to the constructor, so Set
-                // throws on a processor built without one.
-                _packetsEvent.Set();
+                // _packetsEvent is null unless a handle was passed to the constructor; then the
+                // caller drains the queue itself and nothing is signalled.
+                _packetsEvent?.Set();
 
                 // The handed-over queue is now owned by the consumer side, so a fresh queue must
                 // replace it before the first-queue lock is released.
@@ -131,8 +131,8 @@ internal sealed class PacketCaptureProcessor
 
     private PacketRecord ProcessPacket()
     {
-        // This is null once the ready queue is empty; ParsePacket then throws, the catch turns
-        // that into null, and ProcessPending stops.
+        // This is null once the ready queue is empty; ParsePacket then throws and the catch turns
+        // that into null.
         SharpPcap.RawCapture rawPacket = DequeueFromSecondPacketQueue();
 
         string sourceMac = string.Empty;
@@ -239,8 +239,8 @@ internal sealed class PacketCaptureProcessor
             return newStatPacket;
         }
 
-        // Packets of any other protocol also return null and so end the current ProcessPending
-        // loop early; whatever is left stays queued for the next call.
+        // Packets of any other protocol also return null; ProcessPending skips them and goes on
+        // while the ready queue holds packets.
         return null;
     }
 
@@ -253,9 +253,12 @@ internal sealed class PacketCaptureProcessor
         // while we have packets to process
         PacketRecord newStatPacket = ProcessPacket();
 
-        while (null != newStatPacket)
+        while (null != newStatPacket || GetReadyCount() != 0)
         {
-            _statisticsRetriever.AddRecord(newStatPacket, _ftpServerIP);
+            if (null != newStatPacket)
+            {
+                _statisticsRetriever.AddRecord(newStatPacket, _ftpServerIP);
+            }
             newStatPacket = ProcessPacket();
         }
     }
@@ -319,11 +322,10 @@ internal sealed class PacketCaptureProcessor
         }
 
         // Second we retrieve the tally of every host
-        foreach (string key in this._statisticsRetriever.tallies.Keys)
+        // The keys are copied first, so a tally that AddRecord adds meanwhile cannot break the loop.
+        foreach (string key in new ArrayList(this._statisticsRetriever.tallies.Keys))
         {
             TrafficTotal newStat = new TrafficTotal();
-            // tallies is read here without the report's lock, so AddRecord can change it while
-            // this runs.
             tmpProt = _statisticsRetriever.tallies[key] as HostTally;
 
             newStat.Host = key;

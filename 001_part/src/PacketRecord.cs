@@ -64,8 +64,6 @@ internal sealed class PacketRecord
         strBuilder.Append(Timestamp.ToUniversalTime().ToString("MM/dd/yyyy hh:mm:ss.fff tt") + "\t");
         
         strBuilder.Append(SourceName + "\t" + DestinationName + "\t");
-        // Protocol is written here, but the header line in TrafficReport has no Protocol column,
-        // so the columns after SrcName and DstName shift by one against that header.
         strBuilder.Append(Protocol + "\t" + SourceMac + "\t" + DestinationMac + "\t");
         strBuilder.Append(SrcIp + "\t" + DstIp + "\t");
         strBuilder.Append(SrcPort + "\t" + DstPort + "\t");

@@ -12,10 +12,12 @@ internal sealed class TrafficReport
     private HostRegistry _pMgr; //<--- our known hosts
     private Object _roundsObjectLock;
     private StringBuilder _builtStr;
+    private int _binTime;
 
     public TrafficReport(HostRegistry manager, int binTime)
     {
         _roundsObjectLock = new Object();
+        _binTime = binTime;
 
         this._pMgr = manager;
         tallies = new Hashtable();
@@ -35,7 +37,7 @@ internal sealed class TrafficReport
         tallies["unknown"] = defaultProto;
 
         _builtStr = new StringBuilder(1000);
-        _builtStr.AppendLine("Timestamp\tSrcName\tDstName\tSrcMac\tDstMac\tSrcIP\tDstIP\tSrcPort\tDstPort\tLength");
+        _builtStr.AppendLine("Timestamp\tSrcName\tDstName\tProtocol\tSrcMac\tDstMac\tSrcIP\tDstIP\tSrcPort\tDstPort\tLength");
     }
 
     private void CheckNewList()
@@ -49,7 +51,7 @@ internal sealed class TrafficReport
                 if (!tallies.ContainsKey(plist.GetName()))
                 {
                     // add it
-                    tmpProto = new HostTally(60);
+                    tmpProto = new HostTally(_binTime);
                     tmpProto.ProtocolName = plist.GetName();
 
                     tallies[plist.GetName()] = tmpProto;
@@ -60,7 +62,10 @@ internal sealed class TrafficReport
 
     public string GetText()
     {
-        return _builtStr.ToString();
+        lock (_roundsObjectLock)
+        {
+            return _builtStr.ToString();
+        }
     }
 
     public void AddRecord(PacketRecord packet, string ftpServerIP)
@@ -123,22 +128,21 @@ internal sealed class TrafficReport
         }
     }
 
-    /// <summary>
-    /// Reads tallies without the lock, so it can clash with CheckNewList adding a tally at the same
-    /// time.
-    /// </summary>
     public override string ToString()
     {
         HostTally p = null;
         StringBuilder ret = new StringBuilder();
 
-        foreach (DictionaryEntry entry in tallies)
+        lock (_roundsObjectLock)
         {
-            p = entry.Value as HostTally;
+            foreach (DictionaryEntry entry in tallies)
+            {
+                p = entry.Value as HostTally;
 
-            ret.Append(p.ToString());
+                ret.Append(p.ToString());
 
-            ret.AppendLine();
+                ret.AppendLine();
+            }
         }
         return ret.ToString();
     }

@@ -977,7 +977,9 @@ namespace ConfigBwH
                     catch
                     {
                         // The Tag is only set after StartCapture succeeds, so on failure the
-                        // button stays in its start state.
+                        // button stays in its start state and the device is released here.
+                        dev_check.OnPacketArrival -= new SharpPcap.PacketArrivalEventHandler(device_OnPacketArrival);
+                        dev_check.Close();
                         lblPacketsOnSwitch.Text = "Error of capture.";
                     }
 
@@ -1156,6 +1158,12 @@ namespace ConfigBwH
 
         protected override void Dispose(bool disposing)
         {
+            // A running switch check is stopped as Stop check does, so no packet reaches the
+            // disposed form.
+            if (disposing && Convert.ToInt16(btnCheckSwitch.Tag) == 10)
+            {
+                btnCheckSwitch_Click(this, EventArgs.Empty);
+            }
             if (disposing && (components != null))
             {
                 components.Dispose();

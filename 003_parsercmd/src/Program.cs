@@ -90,15 +90,16 @@ namespace parsercmd
                     // validated below.
                     if ("-h -? /h /?".IndexOf(s) != -1) { ShowHelp(); break; }
 
-                    // Each argument is tested against every switch by substring. A repeated switch
+                    // Each argument is tested against every switch at its start, so a value that
+                    // holds another switch's letters sets nothing else. A repeated switch
                     // overwrites the earlier value.
-                    if (s.IndexOf("-s") != -1) { opt_date_begin = ExtractArg(s); }
-                    if (s.IndexOf("-e") != -1) { opt_date_end = ExtractArg(s); }
-                    if (s.IndexOf("-f") != -1) { opt_data_format = ExtractArg(s).ToLower(); }
-                    if (s.IndexOf("-r") != -1) { opt_report = ExtractArg(s).ToLower(); }
-                    if (s.IndexOf("-l") != -1) { opt_path_report = ExtractArg(s).ToLower(); }
-                    if (s.IndexOf("-a") != -1) { opt_path_logs = ExtractArg(s).ToLower(); }
-                    if (s.IndexOf("-u") != -1) { opt_unit = ExtractArg(s).ToLower(); }
+                    if (s.IndexOf("-s") == 0) { opt_date_begin = ExtractArg(s); }
+                    if (s.IndexOf("-e") == 0) { opt_date_end = ExtractArg(s); }
+                    if (s.IndexOf("-f") == 0) { opt_data_format = ExtractArg(s).ToLower(); }
+                    if (s.IndexOf("-r") == 0) { opt_report = ExtractArg(s).ToLower(); }
+                    if (s.IndexOf("-l") == 0) { opt_path_report = ExtractArg(s).ToLower(); }
+                    if (s.IndexOf("-a") == 0) { opt_path_logs = ExtractArg(s).ToLower(); }
+                    if (s.IndexOf("-u") == 0) { opt_unit = ExtractArg(s).ToLower(); }
                 }
 
                 // This is also a substring test, so a fragment like "ega" passes here. It then
@@ -265,9 +266,8 @@ namespace parsercmd
                         date_format.ShortDatePattern = "ddMMyy";
                         date_format.DateSeparator = "";
 
-                        // Throws when the six characters are not a valid ddMMyy date. GetLogFiles
-                        // catches the exception.
-                        result = DateTime.ParseExact(date_str, "ddMMyy", date_format);
+                        // Six characters that are not a valid ddMMyy date leave the current time.
+                        if (DateTime.TryParseExact(date_str, "ddMMyy", date_format, DateTimeStyles.None, out DateTime parsed)) { result = parsed; }
                     }
                 }
             }
@@ -718,7 +718,7 @@ namespace parsercmd
                         graph.XAxis.Scale.TextLabels = labels1;
                         ZedGraph.BarItem.CreateBarLabels(graph, false, "f000");
 
-                        System.Drawing.Bitmap cod = new System.Drawing.Bitmap(1, 1);
+                        using (System.Drawing.Bitmap cod = new System.Drawing.Bitmap(1, 1))
                         using (System.Drawing.Graphics graph1 = System.Drawing.Graphics.FromImage(cod))
                         {
                             graph.AxisChange(graph1);
@@ -726,7 +726,7 @@ namespace parsercmd
 
                         // first_vds still names the server whose rows were just collected, because
                         // it is reassigned only after drawing.
-                        graph.GetImage().Save(String.Format(png_file, first_vds), ImageFormat.Png);
+                        using (System.Drawing.Image image = graph.GetImage()) { image.Save(String.Format(png_file, first_vds), ImageFormat.Png); }
                         Console.WriteLine("File: " + String.Format(png_file, first_vds));
                     }
                     catch (Exception e)
@@ -770,13 +770,13 @@ namespace parsercmd
             graph.XAxis.Scale.TextLabels = labels1;
             ZedGraph.BarItem.CreateBarLabels(graph, false, "f000");
 
-            System.Drawing.Bitmap cod1 = new System.Drawing.Bitmap(1, 1);
+            using (System.Drawing.Bitmap cod1 = new System.Drawing.Bitmap(1, 1))
             using (System.Drawing.Graphics graph1 = System.Drawing.Graphics.FromImage(cod1))
             {
                 graph.AxisChange(graph1);
             }
 
-            graph.GetImage().Save(String.Format(png_file, first_vds), ImageFormat.Png);
+            using (System.Drawing.Image image = graph.GetImage()) { image.Save(String.Format(png_file, first_vds), ImageFormat.Png); }
             Console.WriteLine("File: " + String.Format(png_file, first_vds));
 
         }
