@@ -257,7 +257,7 @@ public class CaptureServiceTests : IDisposable
         listener.Start();
         PacketCaptureService.Log = new Logger("1247165453", string.Empty, 512, true);
         HostRegistry registry = new HostRegistry();
-        Binder.az(registry, null);
+        Binder.RegisterVms(registry, null);
         PacketCaptureService.Writer = new PacketCaptureProcessor(registry, 60, new AutoResetEvent(false), 65535);
         TrafficReport report = (TrafficReport)Field(typeof(PacketCaptureProcessor), PacketCaptureService.Writer, "_statisticsRetriever");
         ((HostTally)report.tallies["vm1"]).GetRound(0).Counts[0, 1] = 1073741823L;
@@ -351,11 +351,11 @@ public class CaptureServiceTests : IDisposable
     public void HostRefresh_TalliesAVmAddedWhileRunningUnderItsName()
     {
         HostRegistry registry = new HostRegistry();
-        Binder.az(registry, null);
+        Binder.RegisterVms(registry, null);
         PacketCaptureProcessor writer = new PacketCaptureProcessor(registry, 10, new AutoResetEvent(false), 65535);
         WriteHost("vm;vm3;Running\nnic;vm3;Network Adapter;00155D000003;External\n");
 
-        Binder.az(registry, null);
+        Binder.RegisterVms(registry, null);
         UdpPacket udp = new UdpPacket(1000, 2000);
         Feed(writer, new List<RawCapture> { Frame("00155D000003", "0A0000000001", Ip(udp, ProtocolType.Udp)) });
 

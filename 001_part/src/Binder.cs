@@ -6,7 +6,7 @@ using Microsoft.Virtualization.Client.Management;
 /// </summary>
 internal static class Binder
 {
-	public static void az(HostRegistry registry, Logger log)
+	public static void RegisterVms(HostRegistry registry, Logger log)
 	{
 		IHostComputerSystem host = ObjectLocator.GetHostComputerSystem(Server.LocalHost);
 		foreach (IVMComputerSystem vm in host.VMComputerSystems)
@@ -24,7 +24,7 @@ internal static class Binder
 			registry.RegisterHost(entry);
 			if (log != null)
 			{
-				log.af("VM " + vm.Name + ": " + string.Join(",", entry.GetAddresses().ToArray()), StringTable.gf(1247165086));
+				log.Write("VM " + vm.Name + ": " + string.Join(",", entry.GetAddresses().ToArray()), StringTable.gf(1247165086));
 			}
 		}
 	}

@@ -13,7 +13,7 @@ internal sealed class KeyEnvelope
 
 	public bool ar(string key, string name, int mode)
 	{
-		_log.af("Licence key refused for " + name + " (mode " + mode + ")", StringTable.gf(1247165086));
+		_log.Write("Licence key refused for " + name + " (mode " + mode + ")", StringTable.gf(1247165086));
 		return false;
 	}
 }

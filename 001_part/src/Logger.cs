@@ -19,7 +19,7 @@ internal sealed class Logger
 		_enabled = enabled;
 	}
 
-	public void af(string text, string category)
+	public void Write(string text, string category)
 	{
 		if (!_enabled)
 		{

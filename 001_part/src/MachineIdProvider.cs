@@ -7,7 +7,7 @@ using System.Text;
 /// </summary>
 internal sealed class MachineIdProvider
 {
-	public string be()
+	public string GetMachineId()
 	{
 		string machine = Environment.MachineName + Environment.ProcessorCount + Environment.OSVersion;
 		using (SHA1 sha = SHA1.Create())

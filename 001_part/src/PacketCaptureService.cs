@@ -109,8 +109,8 @@ internal static class PacketCaptureService
 		PacketCaptureService.processLock = new object();
 		PacketCaptureService.scheduleLock = new object();
 		PacketCaptureService.Log = new Logger(StringTable.gf(1247165453), string.Empty, 512, true);
-		PacketCaptureService.Log.af(StringTable.gf(1247165499), StringTable.gf(1247165086));
-		PacketCaptureService.Log.af(StringTable.gf(1247165483), StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(StringTable.gf(1247165499), StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(StringTable.gf(1247165483), StringTable.gf(1247165086));
 		PacketCaptureService.baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
 		PacketCaptureService.rulesFile = PacketCaptureService.baseDirectory + StringTable.gf(1247165640);
 		PacketCaptureService.settingsFile = PacketCaptureService.baseDirectory + StringTable.gf(1247165691);
@@ -139,33 +139,33 @@ internal static class PacketCaptureService
 		PacketCaptureService.Flows = new HostRegistry();
 		// The registry is filled before the first log line so the count below reflects the hosts
 		// known at start.
-		Binder.az(PacketCaptureService.Flows, PacketCaptureService.Log);
-		PacketCaptureService.Log.af(StringTable.gf(1247165672) + PacketCaptureService.Flows.GetHostEntries().Count.ToString(), StringTable.gf(1247165086));
+		Binder.RegisterVms(PacketCaptureService.Flows, PacketCaptureService.Log);
+		PacketCaptureService.Log.Write(StringTable.gf(1247165672) + PacketCaptureService.Flows.GetHostEntries().Count.ToString(), StringTable.gf(1247165086));
 		// This must follow LoadSettings, which sets interfaceName.
 		PacketCaptureService.SelectDevice();
 		// SelectDevice clears firstRun when no card matches interfaceName, so here the flag means
 		// "a device was found" and startup stops before any thread or capture begins.
 		if (!PacketCaptureService.firstRun)
 		{
-			PacketCaptureService.Log.af(StringTable.gf(1247165591), StringTable.gf(1247165086));
+			PacketCaptureService.Log.Write(StringTable.gf(1247165591), StringTable.gf(1247165086));
 			return false;
 		}
 		PacketCaptureService.LoadMachineId();
 		PacketCaptureService.Writer = new PacketCaptureProcessor(PacketCaptureService.Flows, PacketCaptureService.reportInterval, PacketCaptureService.WriteSignal, PacketCaptureService.bufferSize);
 		PacketCaptureService.Writer.SetFilter(PacketCaptureService.filter);
-		PacketCaptureService.Log.af(string.Format(StringTable.gf(1247165778), PacketCaptureService.bufferSize, PacketCaptureService.reportInterval), StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(string.Format(StringTable.gf(1247165778), PacketCaptureService.bufferSize, PacketCaptureService.reportInterval), StringTable.gf(1247165086));
 		PacketCaptureService.refreshThread = new Thread(new ThreadStart(PacketCaptureService.RefreshHostsLoop));
 		PacketCaptureService.refreshThread.Start();
-		PacketCaptureService.Log.af(string.Format(StringTable.gf(1247165797), PacketCaptureService.refreshThread.ManagedThreadId), StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(string.Format(StringTable.gf(1247165797), PacketCaptureService.refreshThread.ManagedThreadId), StringTable.gf(1247165086));
 		PacketCaptureService.processThread = new Thread(new ThreadStart(PacketCaptureService.ProcessLoop));
 		PacketCaptureService.processThread.Start();
-		PacketCaptureService.Log.af(string.Format(StringTable.gf(1247165733), PacketCaptureService.processThread.ManagedThreadId), StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(string.Format(StringTable.gf(1247165733), PacketCaptureService.processThread.ManagedThreadId), StringTable.gf(1247165086));
 		PacketCaptureService.quotaThread = new Thread(new ThreadStart(PacketCaptureService.QuotaLoop));
 		PacketCaptureService.quotaThread.Start();
-		PacketCaptureService.Log.af(string.Format(StringTable.gf(1247165921), PacketCaptureService.quotaThread.ManagedThreadId), StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(string.Format(StringTable.gf(1247165921), PacketCaptureService.quotaThread.ManagedThreadId), StringTable.gf(1247165086));
 		PacketCaptureService.scheduleThread = new Thread(new ThreadStart(PacketCaptureService.ScheduleLoop));
 		PacketCaptureService.scheduleThread.Start();
-		PacketCaptureService.Log.af(string.Format(StringTable.gf(1247162974), PacketCaptureService.scheduleThread.ManagedThreadId), StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(string.Format(StringTable.gf(1247162974), PacketCaptureService.scheduleThread.ManagedThreadId), StringTable.gf(1247165086));
 		// StopCapture waits at most this long for the capture loop to end, so StopCapture2 cannot
 		// hang on a stalled driver read.
 		PacketCaptureService.device.StopCaptureTimeout = new TimeSpan(0, 0, 5);
@@ -224,25 +224,25 @@ internal static class PacketCaptureService
 		// flush or report pass.
 		while (PacketCaptureService.processThread.IsAlive)
 		{
-			PacketCaptureService.Log.af(StringTable.gf(1247162977), StringTable.gf(1247165086));
+			PacketCaptureService.Log.Write(StringTable.gf(1247162977), StringTable.gf(1247165086));
 			Thread.Sleep(1000);
 		}
 		while (PacketCaptureService.scheduleThread.IsAlive)
 		{
-			PacketCaptureService.Log.af(StringTable.gf(1247162929), StringTable.gf(1247165086));
+			PacketCaptureService.Log.Write(StringTable.gf(1247162929), StringTable.gf(1247165086));
 			Thread.Sleep(1000);
 		}
 		// The final report runs only after both threads have exited, so it never overlaps a
 		// WriteReport called from ScheduleLoop.
 		PacketCaptureService.WriteReport();
-		PacketCaptureService.Log.af(StringTable.gf(1247163083), StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(StringTable.gf(1247163083), StringTable.gf(1247165086));
 	}
 	private static void LoadMachineId()
 	{
 		try
 		{
 			MachineIdProvider provider = new MachineIdProvider();
-			PacketCaptureService.machineId = provider.be();
+			PacketCaptureService.machineId = provider.GetMachineId();
 		}
 		catch
 		{
@@ -291,7 +291,7 @@ internal static class PacketCaptureService
 				PacketCaptureService.Writer.ProcessPending();
 				PacketCaptureService.Writer.Flush(true);
 				PacketCaptureService.Writer.ProcessPending();
-				PacketCaptureService.Log.af(StringTable.gf(1247163077), StringTable.gf(1247165086));
+				PacketCaptureService.Log.Write(StringTable.gf(1247163077), StringTable.gf(1247165086));
 			}
 		}
 		catch (ThreadAbortException ex)
@@ -299,7 +299,7 @@ internal static class PacketCaptureService
 			PacketCaptureService.Writer.ProcessPending();
 			PacketCaptureService.Writer.Flush(true);
 			PacketCaptureService.Writer.ProcessPending();
-			PacketCaptureService.Log.af(StringTable.gf(1247163023) + ex.Message, StringTable.gf(1247165086));
+			PacketCaptureService.Log.Write(StringTable.gf(1247163023) + ex.Message, StringTable.gf(1247165086));
 		}
 	}
 	private static void OnPacketArrival(object sender, SharpPcap.PacketCapture e)
@@ -330,7 +330,7 @@ internal static class PacketCaptureService
 		// An empty summary writes nothing and leaves any existing file as it is.
 		if (text2 == string.Empty)
 		{
-			PacketCaptureService.Log.af(StringTable.gf(1247163206), StringTable.gf(1247165086));
+			PacketCaptureService.Log.Write(StringTable.gf(1247163206), StringTable.gf(1247165086));
 			return;
 		}
 		// When ar returns true, the report is written as plain text. Otherwise the code below
@@ -347,7 +347,7 @@ internal static class PacketCaptureService
 			}
 			catch (Exception ex)
 			{
-				PacketCaptureService.Log.af(StringTable.gf(1247163239) + ex.ToString(), StringTable.gf(1247165086));
+				PacketCaptureService.Log.Write(StringTable.gf(1247163239) + ex.ToString(), StringTable.gf(1247165086));
 			}
 			// The second file is written only when a filter is set. Its name is built from the
 			// filter and the current time.
@@ -367,7 +367,7 @@ internal static class PacketCaptureService
 					}
 					catch (Exception ex2)
 					{
-						PacketCaptureService.Log.af(StringTable.gf(1247163157) + ex2.ToString(), StringTable.gf(1247165086));
+						PacketCaptureService.Log.Write(StringTable.gf(1247163157) + ex2.ToString(), StringTable.gf(1247165086));
 						return;
 					}
 				}
@@ -435,7 +435,7 @@ internal static class PacketCaptureService
 		}
 		catch (Exception ex3)
 		{
-			PacketCaptureService.Log.af(StringTable.gf(1247163363) + ex3.ToString(), StringTable.gf(1247165086));
+			PacketCaptureService.Log.Write(StringTable.gf(1247163363) + ex3.ToString(), StringTable.gf(1247165086));
 		}
 	}
 	private static void ScheduleLoop()
@@ -469,7 +469,7 @@ internal static class PacketCaptureService
 					PacketCaptureService.Writer.ClearTallies();
 					PacketCaptureService.reportDay = DateTime.Now.Date;
 					PacketCaptureService.nextReportTime = PacketCaptureService.reportDay.AddMinutes((double)PacketCaptureService.reportInterval);
-					PacketCaptureService.Log.af(StringTable.gf(1247163287) + PacketCaptureService.reportPath, StringTable.gf(1247165086));
+					PacketCaptureService.Log.Write(StringTable.gf(1247163287) + PacketCaptureService.reportPath, StringTable.gf(1247165086));
 				}
 				else
 				{
@@ -490,11 +490,11 @@ internal static class PacketCaptureService
 					break;
 				}
 			}
-			PacketCaptureService.Log.af(StringTable.gf(1247163321), StringTable.gf(1247165086));
+			PacketCaptureService.Log.Write(StringTable.gf(1247163321), StringTable.gf(1247165086));
 		}
 		catch (Exception ex)
 		{
-			PacketCaptureService.Log.af(StringTable.gf(1247163301) + ex.Message, StringTable.gf(1247165086));
+			PacketCaptureService.Log.Write(StringTable.gf(1247163301) + ex.Message, StringTable.gf(1247165086));
 		}
 	}
 	private static void QuotaLoop()
@@ -502,7 +502,7 @@ internal static class PacketCaptureService
 		// This is a separate registry from Flows. Its per-host index marks hosts already acted on
 		// today (1) or not yet acted on (0).
 		HostRegistry registry = new HostRegistry();
-		Binder.az(registry, null);
+		Binder.RegisterVms(registry, null);
 		foreach (HostEntry entry in registry.GetHostEntries())
 		{
 			entry.SetIndex(0);
@@ -587,13 +587,13 @@ internal static class PacketCaptureService
 				}
 				// The registry is rebound each pass to pick up added hosts. The sleep of 300000 ms
 				// (five minutes) limits how fast mode 0 can react.
-				Binder.az(registry, null);
+				Binder.RegisterVms(registry, null);
 				Thread.Sleep(millisecondsTimeout);
 			}
 		}
 		catch (Exception ex)
 		{
-			PacketCaptureService.Log.af(StringTable.gf(1247162433) + ex.Message, StringTable.gf(1247165086));
+			PacketCaptureService.Log.Write(StringTable.gf(1247162433) + ex.Message, StringTable.gf(1247165086));
 		}
 	}
 	private static void EnforceQuotas()
@@ -658,14 +658,14 @@ internal static class PacketCaptureService
 					}
 					if (PacketCaptureService.Log != null)
 					{
-						PacketCaptureService.Log.af(StringTable.gf(1247162415) + vmName + StringTable.gf(1247162580) + arg, StringTable.gf(1247165086));
+						PacketCaptureService.Log.Write(StringTable.gf(1247162415) + vmName + StringTable.gf(1247162580) + arg, StringTable.gf(1247165086));
 					}
 				}
 			}
 		}
 		catch (Exception ex)
 		{
-			PacketCaptureService.Log.af(StringTable.gf(1247162565) + ex.ToString(), StringTable.gf(1247165086));
+			PacketCaptureService.Log.Write(StringTable.gf(1247162565) + ex.ToString(), StringTable.gf(1247165086));
 		}
 	}
 	private static void RunQuotaAction(object state)
@@ -689,7 +689,7 @@ internal static class PacketCaptureService
 				text = PacketCaptureService.actionCommand.Replace(StringTable.gf(1247162503), total.Host);
 				text = text.Replace(StringTable.gf(1247162547), text3);
 				summary = text;
-				text2 = RuleEngine.ba(text);
+				text2 = RuleEngine.OpenUrl(text);
 			}
 			else if (PacketCaptureService.actionType == StringTable.gf(1247162514))
 			{
@@ -708,7 +708,7 @@ internal static class PacketCaptureService
 				{
 					text2 = string.Empty;
 				}
-				text2 = RuleEngine.ba(text, text2);
+				text2 = RuleEngine.RunCommand(text, text2);
 			}
 			else if (PacketCaptureService.actionType == StringTable.gf(1247162504))
 			{
@@ -729,10 +729,10 @@ internal static class PacketCaptureService
 				option3 = option3.Replace(StringTable.gf(1247162503), total.Host).Replace(StringTable.gf(1247162547), text3);
 				option8 = option8.Replace(StringTable.gf(1247162503), total.Host).Replace(StringTable.gf(1247162547), text3);
 				summary = StringTable.gf(1247162668) + option1 + StringTable.gf(1247162660) + option2 + StringTable.gf(1247164685) + option4 + StringTable.gf(1247164685) + option3 + StringTable.gf(1247164790);
-				text2 = RuleEngine.ba(option4, option3, option8, option5, option1, option2, option6, option7);
+				text2 = RuleEngine.SendMail(option4, option3, option8, option5, option1, option2, option6, option7);
 			}
 		}
-		PacketCaptureService.Log.af(StringTable.gf(1247162844) + PacketCaptureService.actionType + StringTable.gf(1247162828) + summary + StringTable.gf(1247162821) + text2 + StringTable.gf(1247162858) + Thread.CurrentThread.ManagedThreadId.ToString(), StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(StringTable.gf(1247162844) + PacketCaptureService.actionType + StringTable.gf(1247162828) + summary + StringTable.gf(1247162821) + text2 + StringTable.gf(1247162858) + Thread.CurrentThread.ManagedThreadId.ToString(), StringTable.gf(1247165086));
 	}
 	private static string GetReportPath()
 	{
@@ -777,7 +777,7 @@ internal static class PacketCaptureService
 		{
 			while (Thread.CurrentThread.IsAlive)
 			{
-				Binder.az(PacketCaptureService.Flows, PacketCaptureService.Log);
+				Binder.RegisterVms(PacketCaptureService.Flows, PacketCaptureService.Log);
 				// The host count is refreshed after the sleep, so it lags the rebind by 30
 				// seconds.
 				Thread.Sleep(30000);
@@ -793,7 +793,7 @@ internal static class PacketCaptureService
 		}
 		catch (Exception ex)
 		{
-			PacketCaptureService.Log.af(StringTable.gf(1247162757) + ex.Message, StringTable.gf(1247165086));
+			PacketCaptureService.Log.Write(StringTable.gf(1247162757) + ex.Message, StringTable.gf(1247165086));
 		}
 	}
 	private static void LoadSettings()
@@ -816,7 +816,7 @@ internal static class PacketCaptureService
 			PacketCaptureService.licenseKey = StringTable.gf(1247164012);
 			PacketCaptureService.licenseName = StringTable.gf(1247162765);
 			PacketCaptureService.interfaceName = string.Empty;
-			PacketCaptureService.Log.af(StringTable.gf(1247163904) + PacketCaptureService.settingsFile, StringTable.gf(1247165086));
+			PacketCaptureService.Log.Write(StringTable.gf(1247163904) + PacketCaptureService.settingsFile, StringTable.gf(1247165086));
 		}
 		else
 		{
@@ -894,19 +894,19 @@ internal static class PacketCaptureService
 				PacketCaptureService.reportPrefix = text.Trim().Replace(StringTable.gf(1247164667), string.Empty).Replace('\t', '-');
 			}
 		}
-		PacketCaptureService.Log.af(StringTable.gf(1247164201) + PacketCaptureService.interfaceName, StringTable.gf(1247165086));
-		PacketCaptureService.Log.af(StringTable.gf(1247164371) + PacketCaptureService.licenseName, StringTable.gf(1247165086));
-		PacketCaptureService.Log.af(StringTable.gf(1247164355) + PacketCaptureService.reportDirectory, StringTable.gf(1247165086));
-		PacketCaptureService.Log.af(StringTable.gf(1247164405) + PacketCaptureService.reportPrefix, StringTable.gf(1247165086));
-		PacketCaptureService.Log.af(StringTable.gf(1247164319) + PacketCaptureService.reportInterval.ToString(), StringTable.gf(1247165086));
-		PacketCaptureService.Log.af(StringTable.gf(1247164347) + PacketCaptureService.quotaGigabytes.ToString(), StringTable.gf(1247165086));
-		PacketCaptureService.Log.af(StringTable.gf(1247164320) + PacketCaptureService.actionType + StringTable.gf(1247162660) + PacketCaptureService.actionCommand, StringTable.gf(1247165086));
-		PacketCaptureService.Log.af(string.Concat(StringTable.gf(1247163470), PacketCaptureService.vmAction), StringTable.gf(1247165086));
-		PacketCaptureService.Log.af(string.Concat(StringTable.gf(1247163498), PacketCaptureService.checkMode), StringTable.gf(1247165086));
-		PacketCaptureService.Log.af(StringTable.gf(1247163408) + PacketCaptureService.bufferSize.ToString(), StringTable.gf(1247165086));
-		PacketCaptureService.Log.af(StringTable.gf(1247163397) + PacketCaptureService.licenseKey, StringTable.gf(1247165086));
-		PacketCaptureService.Log.af(StringTable.gf(1247163439) + PacketCaptureService.licenseMode.ToString(), StringTable.gf(1247165086));
-		PacketCaptureService.Log.af(StringTable.gf(1247163607) + PacketCaptureService.filter, StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(StringTable.gf(1247164201) + PacketCaptureService.interfaceName, StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(StringTable.gf(1247164371) + PacketCaptureService.licenseName, StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(StringTable.gf(1247164355) + PacketCaptureService.reportDirectory, StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(StringTable.gf(1247164405) + PacketCaptureService.reportPrefix, StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(StringTable.gf(1247164319) + PacketCaptureService.reportInterval.ToString(), StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(StringTable.gf(1247164347) + PacketCaptureService.quotaGigabytes.ToString(), StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(StringTable.gf(1247164320) + PacketCaptureService.actionType + StringTable.gf(1247162660) + PacketCaptureService.actionCommand, StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(string.Concat(StringTable.gf(1247163470), PacketCaptureService.vmAction), StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(string.Concat(StringTable.gf(1247163498), PacketCaptureService.checkMode), StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(StringTable.gf(1247163408) + PacketCaptureService.bufferSize.ToString(), StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(StringTable.gf(1247163397) + PacketCaptureService.licenseKey, StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(StringTable.gf(1247163439) + PacketCaptureService.licenseMode.ToString(), StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(StringTable.gf(1247163607) + PacketCaptureService.filter, StringTable.gf(1247165086));
 	}
 	private static void LogDevice(SharpPcap.LibPcap.LibPcapLiveDevice candidate)
 	{
@@ -915,24 +915,24 @@ internal static class PacketCaptureService
 		PacketCaptureService.deviceAddresses = string.Empty;
 		if (candidate == null)
 		{
-			PacketCaptureService.Log.af(StringTable.gf(1247163647), StringTable.gf(1247165086));
+			PacketCaptureService.Log.Write(StringTable.gf(1247163647), StringTable.gf(1247165086));
 			return;
 		}
-		PacketCaptureService.Log.af(StringTable.gf(1247163622), StringTable.gf(1247165086));
-		PacketCaptureService.Log.af(StringTable.gf(1247163530) + candidate.Name, StringTable.gf(1247165086));
-		PacketCaptureService.Log.af(StringTable.gf(1247163527) + ((candidate.Interface.FriendlyName != null) ? candidate.Interface.FriendlyName.ToString() : StringTable.gf(1247163569)), StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(StringTable.gf(1247163622), StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(StringTable.gf(1247163530) + candidate.Name, StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(StringTable.gf(1247163527) + ((candidate.Interface.FriendlyName != null) ? candidate.Interface.FriendlyName.ToString() : StringTable.gf(1247163569)), StringTable.gf(1247165086));
 		if (candidate.Addresses != null)
 		{
 			foreach (SharpPcap.LibPcap.PcapAddress current in candidate.Addresses)
 			{
 				if (current.Addr != null)
 				{
-					PacketCaptureService.Log.af(StringTable.gf(1247163555) + current.Addr.ToString(), StringTable.gf(1247165086));
+					PacketCaptureService.Log.Write(StringTable.gf(1247163555) + current.Addr.ToString(), StringTable.gf(1247165086));
 					PacketCaptureService.deviceAddresses = PacketCaptureService.deviceAddresses + current.Addr.ToString() + StringTable.gf(1247164991);
 				}
 			}
 		}
-		PacketCaptureService.Log.af(StringTable.gf(1247163731), StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(StringTable.gf(1247163731), StringTable.gf(1247165086));
 	}
 	private static void SelectDevice()
 	{
@@ -946,13 +946,13 @@ internal static class PacketCaptureService
 			if (candidate.Interface.Name == PacketCaptureService.interfaceName)
 			{
 				PacketCaptureService.device = candidate;
-				PacketCaptureService.Log.af(StringTable.gf(1247163713) + PacketCaptureService.interfaceName, StringTable.gf(1247165086));
+				PacketCaptureService.Log.Write(StringTable.gf(1247163713) + PacketCaptureService.interfaceName, StringTable.gf(1247165086));
 				break;
 			}
 		}
 		if (PacketCaptureService.device == null)
 		{
-			PacketCaptureService.Log.af(StringTable.gf(1247163749) + PacketCaptureService.interfaceName, StringTable.gf(1247165086));
+			PacketCaptureService.Log.Write(StringTable.gf(1247163749) + PacketCaptureService.interfaceName, StringTable.gf(1247165086));
 			PacketCaptureService.firstRun = false;
 		}
 	}

@@ -8,7 +8,7 @@ using System.Net.Mail;
 /// </summary>
 internal static class RuleEngine
 {
-	public static string ba(string url)
+	public static string OpenUrl(string url)
 	{
 		try
 		{
@@ -23,7 +23,7 @@ internal static class RuleEngine
 		}
 	}
 
-	public static string ba(string command, string arguments)
+	public static string RunCommand(string command, string arguments)
 	{
 		try
 		{
@@ -43,7 +43,7 @@ internal static class RuleEngine
 		}
 	}
 
-	public static string ba(string to, string subject, string body, string from, string host, string port, string user, string password)
+	public static string SendMail(string to, string subject, string body, string from, string host, string port, string user, string password)
 	{
 		try
 		{
