@@ -259,7 +259,7 @@ public class CaptureServiceTests : IDisposable
         HostRegistry registry = new HostRegistry();
         Binder.RegisterVms(registry, null);
         PacketCaptureService.Writer = new PacketCaptureProcessor(registry, 60, new AutoResetEvent(false), 65535);
-        TrafficReport report = (TrafficReport)Field(typeof(PacketCaptureProcessor), PacketCaptureService.Writer, "_statisticsRetriever");
+        TrafficReport report = (TrafficReport)Field(typeof(PacketCaptureProcessor), PacketCaptureService.Writer, "_report");
         ((HostTally)report.tallies["vm1"]).GetRound(0).Counts[0, 1] = 1073741823L;
         ((HostTally)report.tallies["vm2"]).GetRound(3).Counts[1, 2] = 1073741824L;
         SetField("quotaGigabytes", 1);
@@ -360,7 +360,7 @@ public class CaptureServiceTests : IDisposable
         Feed(writer, new List<RawCapture> { Frame("00155D000003", "0A0000000001", Ip(udp, ProtocolType.Udp)) });
 
         Assert.Contains("vm3\toutput\t", writer.ToString());
-        TrafficReport report = (TrafficReport)Field(typeof(PacketCaptureProcessor), writer, "_statisticsRetriever");
+        TrafficReport report = (TrafficReport)Field(typeof(PacketCaptureProcessor), writer, "_report");
         Assert.Equal(144, ((HostTally)report.tallies["vm3"]).GetRoundsCount());
     }
 

@@ -6,35 +6,35 @@ using System.Collections;
 // Simple tag class
 internal sealed class HostEntry
 {
-    private string _protocolName;
-    private ArrayList _protocolFilters;
-    private int _defaultRoundSize;
+    private string _name;
+    private ArrayList _addresses;
+    private int _index;
 
     public HostEntry()
     {
-        _protocolName = string.Empty;
-        _protocolFilters = new ArrayList();
-        _defaultRoundSize = -1;
+        _name = string.Empty;
+        _addresses = new ArrayList();
+        _index = -1;
     }
 
     public string GetName()
     {
-        return _protocolName;
+        return _name;
     }
 
     public void SetName(string name)
     {
-        _protocolName = name;
+        _name = name;
     }
 
     /// <summary>
     /// Duplicate addresses are ignored, so an address is stored once per host.
     /// </summary>
-    public void AddAddress(string filter)
+    public void AddAddress(string address)
     {
-        if (_protocolFilters.IndexOf(filter) == -1)
+        if (_addresses.IndexOf(address) == -1)
         {
-            _protocolFilters.Add(filter);
+            _addresses.Add(address);
         }
     }
 
@@ -42,98 +42,98 @@ internal sealed class HostEntry
     /// Matching is exact and case-sensitive, so addresses must be stored in the same text form as
     /// the lookup value.
     /// </summary>
-    public string GetNameForAddress(string name)
+    public string GetNameForAddress(string address)
     {
-        if (_protocolFilters.IndexOf(name) != -1)
+        if (_addresses.IndexOf(address) != -1)
         {
             // it belongs
-            return _protocolName;
+            return _name;
         }
         return string.Empty;
     }
 
     public int GetIndex()
     {
-        return _defaultRoundSize;
+        return _index;
     }
 
-    public void SetIndex(int defRound)
+    public void SetIndex(int index)
     {
-        _defaultRoundSize = defRound;
+        _index = index;
     }
 
     public ArrayList GetAddresses()
     {
-        return _protocolFilters;
+        return _addresses;
     }
 }
 
 // This class is thread-safe
 internal sealed class HostRegistry
 {
-    private ArrayList _protocolLists;
-    private Hashtable _protocolFilterTable;
-    private Object _protocolObjectLock;
+    private ArrayList _hosts;
+    private Hashtable _addressTable;
+    private Object _lock;
 
     public HostRegistry()
     {
-        _protocolLists = new ArrayList();
-        _protocolFilterTable = new Hashtable();
-        _protocolObjectLock = new Object();
+        _hosts = new ArrayList();
+        _addressTable = new Hashtable();
+        _lock = new Object();
     }
 
     /// <summary>
     /// Entries are matched by name only. For a known name, the new addresses are merged in and the
-    /// other fields of newList are dropped.
+    /// other fields of newEntry are dropped.
     /// </summary>
-    public void RegisterHost(HostEntry newList)
+    public void RegisterHost(HostEntry newEntry)
     {
-        HostEntry pList = null;
+        HostEntry entry = null;
 
-        lock(_protocolObjectLock)
+        lock(_lock)
         {
-            foreach (HostEntry list in _protocolLists)
+            foreach (HostEntry host in _hosts)
             {
-                if (list.GetName() == newList.GetName())
+                if (host.GetName() == newEntry.GetName())
                 {
                     // found
-                    pList = list;
+                    entry = host;
                     break;
                 }
             }
-            if (null == pList)
+            if (null == entry)
             {
                 // add enitre list
-                _protocolLists.Add(newList);
+                _hosts.Add(newEntry);
 
-                foreach (string filter in newList.GetAddresses())
+                foreach (string address in newEntry.GetAddresses())
                 {
                     // When an address appears under two names, the last registration wins in the
                     // table, while LookupHostName returns the first entry in list order.
-                    _protocolFilterTable[filter] = newList.GetName();
+                    _addressTable[address] = newEntry.GetName();
                 }
             }
             else
             {
                 // merge
-                foreach (string filter in newList.GetAddresses())
+                foreach (string address in newEntry.GetAddresses())
                 {
-                    pList.AddAddress(filter);
-                    _protocolFilterTable[filter] = newList.GetName();
+                    entry.AddAddress(address);
+                    _addressTable[address] = newEntry.GetName();
                 }
             }
         }
     }
 
-    public  string LookupHostName(string ip)
+    public  string LookupHostName(string address)
     {
         string ret = string.Empty;
 
-        lock(_protocolObjectLock)
+        lock(_lock)
         {
-            foreach (object obj in _protocolLists)
+            foreach (object obj in _hosts)
             {
-                ret = (obj as HostEntry).GetNameForAddress(ip);
+                ret = (obj as HostEntry).GetNameForAddress(address);
                 if (ret != string.Empty)
                 {
                     break;
@@ -143,15 +143,15 @@ internal sealed class HostRegistry
         return ret;
     }
 
-    public string GetHostName(string ip)
+    public string GetHostName(string address)
     {
         string ret = string.Empty;
 
-        lock (_protocolObjectLock)
+        lock (_lock)
         {
-            if (_protocolFilterTable.ContainsKey(ip))
+            if (_addressTable.ContainsKey(address))
             {
-                ret = _protocolFilterTable[ip].ToString();
+                ret = _addressTable[address].ToString();
             }
         }
 
@@ -163,27 +163,27 @@ internal sealed class HostRegistry
     public void SaveHosts()
     {
         string filetosave = "protocollists.txt";
-        HostEntry tptl = null;
-        string thestring = string.Empty;
+        HostEntry host = null;
+        string line = string.Empty;
 
         // Overwrites protocollists.txt in the working directory, one "name:addr,addr" line per
         // host, holding the lock so no registration changes the list meanwhile.
-        lock (_protocolObjectLock)
+        lock (_lock)
         using (StreamWriter streamOut = new StreamWriter(filetosave))
         {
-            foreach (object ol in this._protocolLists)
+            foreach (object ol in this._hosts)
             {
-                tptl = (HostEntry)ol;
+                host = (HostEntry)ol;
 
-                thestring = tptl.GetName() + ":";
+                line = host.GetName() + ":";
 
-                foreach (string filter in tptl.GetAddresses())
+                foreach (string address in host.GetAddresses())
                 {
-                    thestring = thestring + filter + ",";
+                    line = line + address + ",";
                 }
                 // Drops the trailing comma; for a host with no addresses it drops the colon
                 // instead.
-                streamOut.WriteLine(thestring.Substring(0, thestring.Length - 1));
+                streamOut.WriteLine(line.Substring(0, line.Length - 1));
             }
         }        
     }
@@ -194,6 +194,6 @@ internal sealed class HostRegistry
     public ArrayList GetHostEntries()
     {
         // Returns the live list, so callers that enumerate it do so without the lock.
-        return _protocolLists;
+        return _hosts;
     }
 }

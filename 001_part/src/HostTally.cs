@@ -7,7 +7,7 @@ using System.Text;
 /// </summary>
 internal sealed class HostTally
 {
-	public string ProtocolName;
+	public string HostName;
 	private int _binMinutes;
 	private CounterMatrix[] _rounds;
 
@@ -20,7 +20,7 @@ internal sealed class HostTally
 
 	public void AddToArray(PacketRecord packet)
 	{
-		int row = (packet.SourceName == ProtocolName) ? 0 : 1;
+		int row = (packet.SourceName == HostName) ? 0 : 1;
 		_rounds[(int)packet.Timestamp.TimeOfDay.TotalMinutes / _binMinutes].Counts[row, packet.ProtocolCode] += packet.Length;
 	}
 
@@ -56,7 +56,7 @@ internal sealed class HostTally
 			{
 				if (c[row, 0] + c[row, 1] + c[row, 2] + c[row, 3] + c[row, 4] != 0)
 				{
-					text.Append(ProtocolName + "\t" + ((row == 0) ? "output" : "input") + "\t" + DateTime.Today.AddMinutes(i * _binMinutes).ToString("HH:mm")
+					text.Append(HostName + "\t" + ((row == 0) ? "output" : "input") + "\t" + DateTime.Today.AddMinutes(i * _binMinutes).ToString("HH:mm")
 						+ "\tARP:" + c[row, 0] + "\tTCP:" + c[row, 1] + "\tUDP:" + c[row, 2] + "\tICMP:" + c[row, 3] + "\tIGMP:" + c[row, 4] + "\r\n");
 				}
 			}

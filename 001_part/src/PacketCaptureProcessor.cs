@@ -13,24 +13,24 @@ internal sealed class PacketCaptureProcessor
 
     private Queue<SharpPcap.RawCapture> _secondPacketQueue;
     private object _secondPacketQueueLock;
-    private HostRegistry _protocolManager;
+    private HostRegistry _hosts;
 
     private TimeSpan _utcOffset;
 
-    private TrafficReport _statisticsRetriever;
+    private TrafficReport _report;
     private System.Threading.AutoResetEvent _packetsEvent;
 
     private int _packetQueueSize = 8;
-    private string _ftpServerIP = string.Empty;
+    private string _filter = string.Empty;
 
-    public PacketCaptureProcessor(HostRegistry protocolManager, int binOfTime = 10, System.Threading.AutoResetEvent providedEvent = null, int packetQueueSize = 65535)
+    public PacketCaptureProcessor(HostRegistry hosts, int binOfTime = 10, System.Threading.AutoResetEvent providedEvent = null, int packetQueueSize = 65535)
     {
         _packetQueueSize = packetQueueSize;
         // Local offset from UTC, taken once at construction and added to every packet timestamp;
         // it is not refreshed if the offset changes while running.
         _utcOffset = DateTime.Now - DateTime.UtcNow;
         _secondPacketQueue = null;
-        this._protocolManager = protocolManager;
+        this._hosts = hosts;
 
         _firstPacketQueueLock = new object();
         _secondPacketQueueLock = new object();
@@ -39,26 +39,26 @@ internal sealed class PacketCaptureProcessor
         // hand-over, without growing its buffer.
         _firstPacketsQueue = new Queue<SharpPcap.RawCapture>(_packetQueueSize + 1);
 
-        _statisticsRetriever = new TrafficReport(protocolManager, binOfTime);
+        _report = new TrafficReport(hosts, binOfTime);
 
         _packetsEvent = providedEvent;
 
-        _ftpServerIP = string.Empty;
+        _filter = string.Empty;
     }
 
     public string GetFilter()
     {
-        return _ftpServerIP;
+        return _filter;
     }
 
-    public void SetFilter(string serverIP)
+    public void SetFilter(string filter)
     {
-        _ftpServerIP = serverIP;
+        _filter = filter;
     }
 
     public string GetReportText()
     {
-        return _statisticsRetriever.GetText();
+        return _report.GetText();
     }
 
     /// <summary>
@@ -257,7 +257,7 @@ internal sealed class PacketCaptureProcessor
         {
             if (null != newStatPacket)
             {
-                _statisticsRetriever.AddRecord(newStatPacket, _ftpServerIP);
+                _report.AddRecord(newStatPacket, _filter);
             }
             newStatPacket = ProcessPacket();
         }
@@ -292,12 +292,12 @@ internal sealed class PacketCaptureProcessor
 
     public override string ToString()
     {
-        return _statisticsRetriever.ToString();
+        return _report.ToString();
     }
 
     public void ClearTallies()
     {
-        _statisticsRetriever.ResetTallies();
+        _report.ResetTallies();
     }
 
     /// <summary>
@@ -307,14 +307,14 @@ internal sealed class PacketCaptureProcessor
     /// </summary>
     public List<TrafficTotal> SummarizeTotals(int sd, int pType)
     {
-        List<TrafficTotal> mStats = null;
-        HostTally tmpProt = null;
-        CounterMatrix tmpRound = null;
+        List<TrafficTotal> totals = null;
+        HostTally tally = null;
+        CounterMatrix round = null;
 
         // First we setup our new statistics object
-        if (_statisticsRetriever.tallies.Keys.Count > 0)
+        if (_report.tallies.Keys.Count > 0)
         {
-            mStats = new List<TrafficTotal>();
+            totals = new List<TrafficTotal>();
         }
         else
         {
@@ -323,29 +323,29 @@ internal sealed class PacketCaptureProcessor
 
         // Second we retrieve the tally of every host
         // The keys are copied first, so a tally that AddRecord adds meanwhile cannot break the loop.
-        foreach (string key in new ArrayList(this._statisticsRetriever.tallies.Keys))
+        foreach (string key in new ArrayList(this._report.tallies.Keys))
         {
             TrafficTotal newStat = new TrafficTotal();
-            tmpProt = _statisticsRetriever.tallies[key] as HostTally;
+            tally = _report.tallies[key] as HostTally;
 
             newStat.Host = key;
             newStat.Row = sd;
             newStat.Column = pType;
 
-            for (int i = 0; i < tmpProt.GetRoundsCount(); i++)
+            for (int i = 0; i < tally.GetRoundsCount(); i++)
             {
-                tmpRound = tmpProt.GetRound(i);
+                round = tally.GetRound(i);
 
                 if (-1 != pType)
                 {
                     if (sd != -1)
                     {
-                        newStat.Total += tmpRound.Counts[sd, pType];
+                        newStat.Total += round.Counts[sd, pType];
                     }
                     else
                     {
                         // Getting src&dst value for a protocol type
-                        newStat.Total += tmpRound.Counts[0, pType] + tmpRound.Counts[1, pType];
+                        newStat.Total += round.Counts[0, pType] + round.Counts[1, pType];
                     }
                 }
                 else
@@ -355,7 +355,7 @@ internal sealed class PacketCaptureProcessor
                         // total of the row over every type
                         for (int j = 0; j < 5; j++)
                         {
-                            newStat.Total += tmpRound.Counts[sd, j];
+                            newStat.Total += round.Counts[sd, j];
                         }
 
                     }
@@ -363,14 +363,14 @@ internal sealed class PacketCaptureProcessor
                     {
                         for (int j = 0; j < 5; j++)
                         {
-                            newStat.Total += tmpRound.Counts[0, j] + tmpRound.Counts[1, j];
+                            newStat.Total += round.Counts[0, j] + round.Counts[1, j];
                         }
                     }
                 }
             }
 
-            mStats.Add(newStat);
+            totals.Add(newStat);
         }
-        return mStats;
+        return totals;
     }
 }

@@ -9,7 +9,7 @@ internal sealed class TrafficReport
     /// Keyed by host name, plus the "unknown" entry for packets that match no known host.
     /// </summary>
     public Hashtable tallies;
-    private HostRegistry _pMgr; //<--- our known hosts
+    private HostRegistry _hosts; //<--- our known hosts
     private Object _roundsObjectLock;
     private StringBuilder _builtStr;
     private int _binTime;
@@ -19,22 +19,22 @@ internal sealed class TrafficReport
         _roundsObjectLock = new Object();
         _binTime = binTime;
 
-        this._pMgr = manager;
+        this._hosts = manager;
         tallies = new Hashtable();
 
         // setup our corresponding tally per host.
-        foreach (HostEntry plist in this._pMgr.GetHostEntries())
+        foreach (HostEntry host in this._hosts.GetHostEntries())
         {
-            HostTally tmpProto = new HostTally(binTime);
+            HostTally tally = new HostTally(binTime);
 
-            tmpProto.ProtocolName = plist.GetName();
+            tally.HostName = host.GetName();
 
-            tallies[plist.GetName()] = tmpProto;
+            tallies[host.GetName()] = tally;
         }
-        HostTally defaultProto = new HostTally(binTime);
-        defaultProto.ProtocolName = "unknown";
+        HostTally unknownTally = new HostTally(binTime);
+        unknownTally.HostName = "unknown";
 
-        tallies["unknown"] = defaultProto;
+        tallies["unknown"] = unknownTally;
 
         _builtStr = new StringBuilder(1000);
         _builtStr.AppendLine("Timestamp\tSrcName\tDstName\tProtocol\tSrcMac\tDstMac\tSrcIP\tDstIP\tSrcPort\tDstPort\tLength");
@@ -42,19 +42,19 @@ internal sealed class TrafficReport
 
     private void CheckNewList()
     {
-        HostTally tmpProto = null;
+        HostTally tally = null;
 
         lock (_roundsObjectLock)
         {
-            foreach (HostEntry plist in _pMgr.GetHostEntries())
+            foreach (HostEntry host in _hosts.GetHostEntries())
             {
-                if (!tallies.ContainsKey(plist.GetName()))
+                if (!tallies.ContainsKey(host.GetName()))
                 {
                     // add it
-                    tmpProto = new HostTally(_binTime);
-                    tmpProto.ProtocolName = plist.GetName();
+                    tally = new HostTally(_binTime);
+                    tally.HostName = host.GetName();
 
-                    tallies[plist.GetName()] = tmpProto;
+                    tallies[host.GetName()] = tally;
                 }
             }
         }
@@ -68,23 +68,23 @@ internal sealed class TrafficReport
         }
     }
 
-    public void AddRecord(PacketRecord packet, string ftpServerIP)
+    public void AddRecord(PacketRecord packet, string filter)
     {
-        packet.ResolveNames(this._pMgr);
+        packet.ResolveNames(this._hosts);
 
         // The source host is preferred, so traffic between two known hosts is counted only under
         // the sender.
-        string protoIp = (packet.SourceName == string.Empty) ? packet.DestinationName : packet.SourceName;
+        string hostName = (packet.SourceName == string.Empty) ? packet.DestinationName : packet.SourceName;
 
-        if (protoIp == string.Empty)
+        if (hostName == string.Empty)
         {
             // we don't know the host for this packet
-            protoIp = "unknown";
+            hostName = "unknown";
         }
 
         // Adding a tally for a name learned after construction has to happen before the lookup
         // below, or the cast there fails with a null.
-        if (!tallies.ContainsKey(protoIp))
+        if (!tallies.ContainsKey(hostName))
         {
             // New host, no tally created yet
             CheckNewList();
@@ -93,12 +93,12 @@ internal sealed class TrafficReport
         lock (_roundsObjectLock)
         {
 
-            (tallies[protoIp] as HostTally).AddToArray(packet);
+            (tallies[hostName] as HostTally).AddToArray(packet);
 
-            if (ftpServerIP != string.Empty)
+            if (filter != string.Empty)
             {
                 // a host is selected for logging
-                if (protoIp.Equals(ftpServerIP.Trim(),StringComparison.OrdinalIgnoreCase))
+                if (hostName.Equals(filter.Trim(),StringComparison.OrdinalIgnoreCase))
                 {
                     // the packet belongs to the selected host
                     _builtStr.AppendLine(packet.ToString());
