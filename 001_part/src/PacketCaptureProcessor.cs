@@ -175,12 +175,12 @@ internal sealed class PacketCaptureProcessor
         if (null != tcpPacket)
         {
             // TCP Case
-            PacketDotNet.IPPacket ipOutPacket = (PacketDotNet.IPPacket)((PacketDotNet.Packet)(tcpPacket)).ParentPacket;
+            PacketDotNet.IPPacket ipOutPacket = (PacketDotNet.IPPacket)tcpPacket.ParentPacket;
             // The protocol code chooses the CounterMatrix column; here TCP is 1, ICMP 3, ARP 0,
             // UDP 2 and IGMP 4.
             newStatPacket.Assign(arrivalTime, "TCP", sourceMac, destMac, ipOutPacket.SourceAddress.ToString(),
             ipOutPacket.DestinationAddress.ToString(), tcpPacket.SourcePort, tcpPacket.DestinationPort,
-            ((PacketDotNet.Packet)tcpPacket).BytesSegment.Length, 1);
+            tcpPacket.BytesSegment.Length, 1);
 
             return newStatPacket;
         }
@@ -200,7 +200,7 @@ internal sealed class PacketCaptureProcessor
         {
             // ICMPv6 case
             newStatPacket.Assign(arrivalTime, "ICMP", sourceMac, destMac, string.Empty,
-            string.Empty, 0, 0, ((PacketDotNet.Packet)icmpv6Packet).BytesSegment.Length, 3);
+            string.Empty, 0, 0, icmpv6Packet.BytesSegment.Length, 3);
 
             return newStatPacket;
         }
@@ -210,7 +210,7 @@ internal sealed class PacketCaptureProcessor
         {
             // ARP Packet case
             newStatPacket.Assign(arrivalTime, "ARP", sourceMac, destMac, arpPacket.SenderProtocolAddress.ToString(),
-            arpPacket.TargetProtocolAddress.ToString(), 0, 0, ((PacketDotNet.Packet)arpPacket).BytesSegment.Length, 0);
+            arpPacket.TargetProtocolAddress.ToString(), 0, 0, arpPacket.BytesSegment.Length, 0);
 
             return newStatPacket;
         }
@@ -219,10 +219,10 @@ internal sealed class PacketCaptureProcessor
         if (null != udpPacket)
         {
             // UDP packet case
-            PacketDotNet.IPPacket ipOutPacket = (PacketDotNet.IPPacket)((PacketDotNet.Packet)(udpPacket)).ParentPacket;
+            PacketDotNet.IPPacket ipOutPacket = (PacketDotNet.IPPacket)udpPacket.ParentPacket;
             newStatPacket.Assign(arrivalTime, "UDP", sourceMac, destMac, ipOutPacket.SourceAddress.ToString(),
             ipOutPacket.DestinationAddress.ToString(), udpPacket.SourcePort, udpPacket.DestinationPort,
-            ((PacketDotNet.Packet)udpPacket).BytesSegment.Length, 2);
+            udpPacket.BytesSegment.Length, 2);
 
             return newStatPacket;
         }
@@ -231,10 +231,10 @@ internal sealed class PacketCaptureProcessor
         if (null != igmpPacket)
         {
             // IGMP Case
-            PacketDotNet.IPPacket ipOutPacket = (PacketDotNet.IPPacket)((PacketDotNet.Packet)(igmpPacket)).ParentPacket;
+            PacketDotNet.IPPacket ipOutPacket = (PacketDotNet.IPPacket)igmpPacket.ParentPacket;
 
             newStatPacket.Assign(arrivalTime, "IGMP", sourceMac, destMac, ipOutPacket.SourceAddress.ToString(),
-            ipOutPacket.DestinationAddress.ToString(), 0, 0, ((PacketDotNet.Packet)igmpPacket).BytesSegment.Length, 4);
+            ipOutPacket.DestinationAddress.ToString(), 0, 0, igmpPacket.BytesSegment.Length, 4);
 
             return newStatPacket;
         }
