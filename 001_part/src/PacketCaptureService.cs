@@ -104,7 +104,6 @@ internal static class PacketCaptureService
 	private static string hostCount = StringTable.gf(1247162765);
 	public static bool StartCapture2()
 	{
-		bool result = true;
 		PacketCaptureService.stopProcessing = (PacketCaptureService.stopScheduling = false);
 		PacketCaptureService.processLock = new object();
 		PacketCaptureService.scheduleLock = new object();
@@ -119,7 +118,7 @@ internal static class PacketCaptureService
 		// The first interval report falls reportInterval minutes after midnight of the current
 		// day; for example, 60 gives 01:00. If the service starts later than that, the first
 		// ScheduleLoop pass reports at once.
-		PacketCaptureService.nextReportTime = PacketCaptureService.reportDay.AddMinutes((double)PacketCaptureService.reportInterval);
+		PacketCaptureService.nextReportTime = PacketCaptureService.reportDay.AddMinutes(PacketCaptureService.reportInterval);
 		PacketCaptureService.WriteSignal = new AutoResetEvent(false);
 		PacketCaptureService.cspParameters = new CspParameters();
 		// A container named after the current UTC time gives each start its own key container. The
@@ -154,22 +153,22 @@ internal static class PacketCaptureService
 		PacketCaptureService.Writer = new PacketCaptureProcessor(PacketCaptureService.Flows, PacketCaptureService.reportInterval, PacketCaptureService.WriteSignal, PacketCaptureService.bufferSize);
 		PacketCaptureService.Writer.SetFilter(PacketCaptureService.filter);
 		PacketCaptureService.Log.Write(string.Format(StringTable.gf(1247165778), PacketCaptureService.bufferSize, PacketCaptureService.reportInterval), StringTable.gf(1247165086));
-		PacketCaptureService.refreshThread = new Thread(new ThreadStart(PacketCaptureService.RefreshHostsLoop));
+		PacketCaptureService.refreshThread = new Thread(PacketCaptureService.RefreshHostsLoop);
 		PacketCaptureService.refreshThread.Start();
 		PacketCaptureService.Log.Write(string.Format(StringTable.gf(1247165797), PacketCaptureService.refreshThread.ManagedThreadId), StringTable.gf(1247165086));
-		PacketCaptureService.processThread = new Thread(new ThreadStart(PacketCaptureService.ProcessLoop));
+		PacketCaptureService.processThread = new Thread(PacketCaptureService.ProcessLoop);
 		PacketCaptureService.processThread.Start();
 		PacketCaptureService.Log.Write(string.Format(StringTable.gf(1247165733), PacketCaptureService.processThread.ManagedThreadId), StringTable.gf(1247165086));
-		PacketCaptureService.quotaThread = new Thread(new ThreadStart(PacketCaptureService.QuotaLoop));
+		PacketCaptureService.quotaThread = new Thread(PacketCaptureService.QuotaLoop);
 		PacketCaptureService.quotaThread.Start();
 		PacketCaptureService.Log.Write(string.Format(StringTable.gf(1247165921), PacketCaptureService.quotaThread.ManagedThreadId), StringTable.gf(1247165086));
-		PacketCaptureService.scheduleThread = new Thread(new ThreadStart(PacketCaptureService.ScheduleLoop));
+		PacketCaptureService.scheduleThread = new Thread(PacketCaptureService.ScheduleLoop);
 		PacketCaptureService.scheduleThread.Start();
 		PacketCaptureService.Log.Write(string.Format(StringTable.gf(1247162974), PacketCaptureService.scheduleThread.ManagedThreadId), StringTable.gf(1247165086));
 		// StopCapture waits at most this long for the capture loop to end, so StopCapture2 cannot
 		// hang on a stalled driver read.
 		PacketCaptureService.device.StopCaptureTimeout = new TimeSpan(0, 0, 5);
-		PacketCaptureService.device.OnPacketArrival += new SharpPcap.PacketArrivalEventHandler(PacketCaptureService.OnPacketArrival);
+		PacketCaptureService.device.OnPacketArrival += PacketCaptureService.OnPacketArrival;
 		// Promiscuous mode is needed because the card carries the guests' traffic, not only frames
 		// addressed to the host; the 1000 ms read timeout lets the capture loop notice a stop
 		// request. The capture buffer of 52428800 bytes is 50 MiB.
@@ -177,7 +176,7 @@ internal static class PacketCaptureService
 		// Capture starts last, after Writer and all worker threads exist, because OnPacketArrival
 		// enqueues into Writer at once.
 		PacketCaptureService.device.StartCapture();
-		return result;
+		return true;
 	}
 
 	public static void StopCapture2()
@@ -186,31 +185,13 @@ internal static class PacketCaptureService
 		// threads drain Writer.
 		PacketCaptureService.device.StopCapture();
 		PacketCaptureService.device.Close();
-		bool lockTaken = false;
-		try
+		lock (PacketCaptureService.processLock)
 		{
-			Monitor.Enter(PacketCaptureService.processLock, ref lockTaken);
 			PacketCaptureService.stopProcessing = true;
 		}
-		finally
+		lock (PacketCaptureService.scheduleLock)
 		{
-			if (lockTaken)
-			{
-				Monitor.Exit(PacketCaptureService.processLock);
-			}
-		}
-		bool lockTaken2 = false;
-		try
-		{
-			Monitor.Enter(PacketCaptureService.scheduleLock, ref lockTaken2);
 			PacketCaptureService.stopScheduling = true;
-		}
-		finally
-		{
-			if (lockTaken2)
-			{
-				Monitor.Exit(PacketCaptureService.scheduleLock);
-			}
 		}
 		// This wakes ProcessLoop from WaitOne so it can see stopProcessing. Without it, the thread
 		// could block forever when the queue is empty.
@@ -256,18 +237,9 @@ internal static class PacketCaptureService
 		{
 			while (Thread.CurrentThread.IsAlive)
 			{
-				bool lockTaken = false;
-				try
+				lock (PacketCaptureService.processLock)
 				{
-					Monitor.Enter(PacketCaptureService.processLock, ref lockTaken);
 					flag = PacketCaptureService.stopProcessing;
-				}
-				finally
-				{
-					if (lockTaken)
-					{
-						Monitor.Exit(PacketCaptureService.processLock);
-					}
 				}
 				if (flag)
 				{
@@ -275,7 +247,7 @@ internal static class PacketCaptureService
 				}
 				// Queued packets are drained before the thread waits. WriteSignal is auto-reset,
 				// so one Set releases exactly one WaitOne.
-				if (PacketCaptureService.Writer.GetReadyCount() != 0L)
+				if (PacketCaptureService.Writer.GetReadyCount() != 0)
 				{
 					PacketCaptureService.Writer.ProcessPending();
 				}
@@ -417,7 +389,7 @@ internal static class PacketCaptureService
 		// FlushFinalBlock must come before ToArray, or the last padded block would be missing from
 		// the output.
 		cryptoStream.FlushFinalBlock();
-		memoryStream.Position = 0L;
+		memoryStream.Position = 0;
 		string s = Convert.ToBase64String(memoryStream.ToArray());
 		cryptoStream.Close();
 		memoryStream.Close();
@@ -441,24 +413,14 @@ internal static class PacketCaptureService
 	private static void ScheduleLoop()
 	{
 		bool flag = false;
-		int num = 1000;
 		DateTime now = DateTime.Now;
 		try
 		{
 			while (Thread.CurrentThread.IsAlive)
 			{
-				bool lockTaken = false;
-				try
+				lock (PacketCaptureService.scheduleLock)
 				{
-					Monitor.Enter(PacketCaptureService.scheduleLock, ref lockTaken);
 					flag = PacketCaptureService.stopScheduling;
-				}
-				finally
-				{
-					if (lockTaken)
-					{
-						Monitor.Exit(PacketCaptureService.scheduleLock);
-					}
 				}
 				// A date change first writes the finished day's report under the old reportDay,
 				// and only then clears the tallies and moves reportDay forward. Reversing this
@@ -468,7 +430,7 @@ internal static class PacketCaptureService
 					PacketCaptureService.WriteReport();
 					PacketCaptureService.Writer.ClearTallies();
 					PacketCaptureService.reportDay = DateTime.Now.Date;
-					PacketCaptureService.nextReportTime = PacketCaptureService.reportDay.AddMinutes((double)PacketCaptureService.reportInterval);
+					PacketCaptureService.nextReportTime = PacketCaptureService.reportDay.AddMinutes(PacketCaptureService.reportInterval);
 					PacketCaptureService.Log.Write(StringTable.gf(1247163287) + PacketCaptureService.reportPath, StringTable.gf(1247165086));
 				}
 				else
@@ -478,13 +440,13 @@ internal static class PacketCaptureService
 					{
 						// The next report is timed from now, not from the previous slot, so a late
 						// pass does not cause a run of back-to-back reports.
-						PacketCaptureService.nextReportTime = now.AddMinutes((double)PacketCaptureService.reportInterval);
+						PacketCaptureService.nextReportTime = now.AddMinutes(PacketCaptureService.reportInterval);
 						PacketCaptureService.WriteReport();
 					}
 				}
 				// The sleep comes before the stop check, so one more pass may run after a stop is
 				// requested.
-				Thread.Sleep(num);
+				Thread.Sleep(1000);
 				if (flag)
 				{
 					break;
@@ -507,7 +469,6 @@ internal static class PacketCaptureService
 		{
 			entry.SetIndex(0);
 		}
-		int millisecondsTimeout = 300000;
 		DateTime t = DateTime.Now;
 		double num = 0.0;
 		// checkMode sets the minutes between quota checks: 1 uses reportInterval, 2–7 use 120–720
@@ -518,7 +479,7 @@ internal static class PacketCaptureService
 			num = 10.0;
 			break;
 		case 1:
-			num = (double)PacketCaptureService.reportInterval;
+			num = PacketCaptureService.reportInterval;
 			break;
 		case 2:
 			num = 120.0;
@@ -567,13 +528,13 @@ internal static class PacketCaptureService
 							// The integer division truncates, so the quota counts whole GiB only.
 							// For example, 100 GiB minus 1 byte gives 99 and does not trigger a
 							// quota of 100.
-							if (total.Total / 1073741824L >= (long)PacketCaptureService.quotaGigabytes && entry3.GetName().Equals(total.Host, StringComparison.OrdinalIgnoreCase) && entry3.GetIndex() == 0)
+							if (total.Total / 1073741824L >= PacketCaptureService.quotaGigabytes && entry3.GetName().Equals(total.Host, StringComparison.OrdinalIgnoreCase) && entry3.GetIndex() == 0)
 							{
 								entry3.SetIndex(1);
 								PacketCaptureService.SetVmState(total.Host, PacketCaptureService.vmAction);
 								// The configured action runs on its own thread so a slow command
 								// cannot delay the loop.
-								new Thread(new ParameterizedThreadStart(PacketCaptureService.RunQuotaAction)).Start(total);
+								new Thread(PacketCaptureService.RunQuotaAction).Start(total);
 							}
 						}
 					}
@@ -588,7 +549,7 @@ internal static class PacketCaptureService
 				// The registry is rebound each pass to pick up added hosts. The sleep of 300000 ms
 				// (five minutes) limits how fast mode 0 can react.
 				Binder.RegisterVms(registry, null);
-				Thread.Sleep(millisecondsTimeout);
+				Thread.Sleep(300000);
 			}
 		}
 		catch (Exception ex)
@@ -605,9 +566,9 @@ internal static class PacketCaptureService
 		}
 		foreach (TrafficTotal total in list)
 		{
-			if (total.Total / 1073741824L >= (long)PacketCaptureService.quotaGigabytes)
+			if (total.Total / 1073741824L >= PacketCaptureService.quotaGigabytes)
 			{
-				new Thread(new ParameterizedThreadStart(PacketCaptureService.RunQuotaAction)).Start(total);
+				new Thread(PacketCaptureService.RunQuotaAction).Start(total);
 				PacketCaptureService.SetVmState(total.Host, PacketCaptureService.vmAction);
 			}
 		}
@@ -901,8 +862,8 @@ internal static class PacketCaptureService
 		PacketCaptureService.Log.Write(StringTable.gf(1247164319) + PacketCaptureService.reportInterval.ToString(), StringTable.gf(1247165086));
 		PacketCaptureService.Log.Write(StringTable.gf(1247164347) + PacketCaptureService.quotaGigabytes.ToString(), StringTable.gf(1247165086));
 		PacketCaptureService.Log.Write(StringTable.gf(1247164320) + PacketCaptureService.actionType + StringTable.gf(1247162660) + PacketCaptureService.actionCommand, StringTable.gf(1247165086));
-		PacketCaptureService.Log.Write(string.Concat(StringTable.gf(1247163470), PacketCaptureService.vmAction), StringTable.gf(1247165086));
-		PacketCaptureService.Log.Write(string.Concat(StringTable.gf(1247163498), PacketCaptureService.checkMode), StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(StringTable.gf(1247163470) + PacketCaptureService.vmAction, StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(StringTable.gf(1247163498) + PacketCaptureService.checkMode, StringTable.gf(1247165086));
 		PacketCaptureService.Log.Write(StringTable.gf(1247163408) + PacketCaptureService.bufferSize.ToString(), StringTable.gf(1247165086));
 		PacketCaptureService.Log.Write(StringTable.gf(1247163397) + PacketCaptureService.licenseKey, StringTable.gf(1247165086));
 		PacketCaptureService.Log.Write(StringTable.gf(1247163439) + PacketCaptureService.licenseMode.ToString(), StringTable.gf(1247165086));
