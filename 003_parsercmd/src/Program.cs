@@ -594,8 +594,8 @@ namespace parsercmd
         {
             String png_file = Path.Combine(opt_path_report, "report-png-all-" + DateTime.Now.ToString("ddMMyyyyHHmmss") + ".png");
 
-            var list_bars = new ZedGraph.PointPairList();
-            var vds_name_bars = new ZedGraph.PointPairList();
+            var incoming_bars = new ZedGraph.PointPairList();
+            var outgoing_bars = new ZedGraph.PointPairList();
             var total_bars = new ZedGraph.PointPairList();
             var labels = new List<String>();
             String date_range;
@@ -626,8 +626,8 @@ namespace parsercmd
             {
                 // Long division truncates to whole units here. The per-server chart divides as
                 // float instead.
-                list_bars.Add(cnt, rr.total_in / unit_size);
-                vds_name_bars.Add(cnt, rr.total_out / unit_size);
+                incoming_bars.Add(cnt, rr.total_in / unit_size);
+                outgoing_bars.Add(cnt, rr.total_out / unit_size);
                 total_bars.Add(cnt, (rr.total_in + rr.total_out) / unit_size);
                 labels.Add(rr.VDS);
                 cnt++;
@@ -638,8 +638,8 @@ namespace parsercmd
             ZedGraph.GraphPane graph = new ZedGraph.GraphPane(new Rectangle(0, 0, 640, 480),
                 "Bandwidth Usage", date_range, "Traffic (" + opt_unit + ")");
 
-            graph.AddCurve("Incoming", list_bars, Color.Red, ZedGraph.SymbolType.None);
-            graph.AddCurve("Outgoing", vds_name_bars, Color.Blue, ZedGraph.SymbolType.None);
+            graph.AddCurve("Incoming", incoming_bars, Color.Red, ZedGraph.SymbolType.None);
+            graph.AddCurve("Outgoing", outgoing_bars, Color.Blue, ZedGraph.SymbolType.None);
             graph.AddBar("Total", total_bars, Color.GreenYellow);
 
             graph.XAxis.Type = ZedGraph.AxisType.Text;
@@ -676,8 +676,8 @@ namespace parsercmd
             String png_file = Path.Combine(opt_path_report, "report-png-{0}-" + DateTime.Now.ToString("ddMMyyyyHHmm") + ".png");
             String last_vds_name = "";
             int cnt = 1;
-            var list_bars = new ZedGraph.PointPairList();
-            var vds_name_bars = new ZedGraph.PointPairList();
+            var incoming_bars = new ZedGraph.PointPairList();
+            var outgoing_bars = new ZedGraph.PointPairList();
             var total_bars = new ZedGraph.PointPairList();
             var labels = new List<String>();
             String[] labels1;
@@ -692,8 +692,8 @@ namespace parsercmd
                 // server being contiguous.
                 if (first_vds == row.VDS)
                 {
-                    list_bars.Add(cnt, (float)row.Input / unit_size);
-                    vds_name_bars.Add(cnt, (float)row.Output / unit_size);
+                    incoming_bars.Add(cnt, (float)row.Input / unit_size);
+                    outgoing_bars.Add(cnt, (float)row.Output / unit_size);
                     total_bars.Add(cnt, (float)(row.Input + row.Output) / unit_size);
                     labels.Add(row.Date.ToString("dd-MM-yy"));
                     last_vds_name = row.VDS;
@@ -707,8 +707,8 @@ namespace parsercmd
                         graph = new ZedGraph.GraphPane(new Rectangle(0, 0, 640, 480),
                             "Bandwidth Usage", last_vds_name, "Traffic (" + opt_unit + ")");
 
-                        graph.AddCurve("Incoming", list_bars, Color.Red, ZedGraph.SymbolType.None);
-                        graph.AddCurve("Outgoing", vds_name_bars, Color.Blue, ZedGraph.SymbolType.None);
+                        graph.AddCurve("Incoming", incoming_bars, Color.Red, ZedGraph.SymbolType.None);
+                        graph.AddCurve("Outgoing", outgoing_bars, Color.Blue, ZedGraph.SymbolType.None);
                         graph.AddBar("Total", total_bars, Color.GreenYellow);
 
                         labels1 = labels.ToArray();
@@ -734,8 +734,8 @@ namespace parsercmd
 
                     // The point lists are cleared so the next chart starts from position 1 with
                     // only the new server's days.
-                    list_bars.Clear();
-                    vds_name_bars.Clear();
+                    incoming_bars.Clear();
+                    outgoing_bars.Clear();
                     total_bars.Clear();
                     labels.Clear();
                     cnt = 1;
@@ -745,8 +745,8 @@ namespace parsercmd
 
                     // The row that triggered the draw belongs to the new server, so it becomes
                     // that server's first point.
-                    list_bars.Add(cnt, (float)row.Input / unit_size);
-                    vds_name_bars.Add(cnt, (float)row.Output / unit_size);
+                    incoming_bars.Add(cnt, (float)row.Input / unit_size);
+                    outgoing_bars.Add(cnt, (float)row.Output / unit_size);
                     total_bars.Add(cnt, (float)(row.Input + row.Output) / unit_size);
                     labels.Add(row.Date.ToString("dd-MM-yy"));
                     last_vds_name = row.VDS;
@@ -759,8 +759,8 @@ namespace parsercmd
             graph = new ZedGraph.GraphPane(new Rectangle(0, 0, 640, 480),
                             "Bandwidth Usage", last_vds_name, "Traffic (" + opt_unit + ")");
 
-            graph.AddCurve("Incoming", list_bars, Color.Red, ZedGraph.SymbolType.None);
-            graph.AddCurve("Outgoing", vds_name_bars, Color.Blue, ZedGraph.SymbolType.None);
+            graph.AddCurve("Incoming", incoming_bars, Color.Red, ZedGraph.SymbolType.None);
+            graph.AddCurve("Outgoing", outgoing_bars, Color.Blue, ZedGraph.SymbolType.None);
             graph.AddBar("Total", total_bars, Color.GreenYellow);
 
             labels1 = labels.ToArray();
