@@ -232,16 +232,16 @@ internal static class PacketCaptureService
 	}
 	private static void ProcessLoop()
 	{
-		bool flag = false;
+		bool stop = false;
 		try
 		{
 			while (Thread.CurrentThread.IsAlive)
 			{
 				lock (PacketCaptureService.processLock)
 				{
-					flag = PacketCaptureService.stopProcessing;
+					stop = PacketCaptureService.stopProcessing;
 				}
-				if (flag)
+				if (stop)
 				{
 					break;
 				}
@@ -256,7 +256,7 @@ internal static class PacketCaptureService
 					PacketCaptureService.WriteSignal.WaitOne();
 				}
 			}
-			if (flag)
+			if (stop)
 			{
 				// On stop, pending items are processed, Writer is flushed with true, and pending
 				// items are processed again, so anything the flush releases is also counted.
@@ -287,7 +287,7 @@ internal static class PacketCaptureService
 		PacketCaptureService.Writer.Flush(false);
 		PacketCaptureService.Writer.ProcessPending();
 		PacketCaptureService.reportPath = PacketCaptureService.GetReportPath();
-		string text = Path.GetDirectoryName(PacketCaptureService.reportPath) + StringTable.gf(1247163210) + PacketCaptureService.filter + DateTime.Now.ToString(StringTable.gf(1247164951)) + StringTable.gf(1247164928);
+		string debugLogPath = Path.GetDirectoryName(PacketCaptureService.reportPath) + StringTable.gf(1247163210) + PacketCaptureService.filter + DateTime.Now.ToString(StringTable.gf(1247164951)) + StringTable.gf(1247164928);
 		// Only the first report of a run moves an existing file for the same day aside. Later
 		// writes overwrite it, because the file holds the running totals of the day.
 		if (PacketCaptureService.firstRun)
@@ -298,9 +298,9 @@ internal static class PacketCaptureService
 				File.Move(PacketCaptureService.reportPath, PacketCaptureService.GetBackupPath(PacketCaptureService.reportPath));
 			}
 		}
-		string text2 = PacketCaptureService.Writer.ToString();
+		string reportText = PacketCaptureService.Writer.ToString();
 		// An empty summary writes nothing and leaves any existing file as it is.
-		if (text2 == string.Empty)
+		if (reportText == string.Empty)
 		{
 			PacketCaptureService.Log.Write(StringTable.gf(1247163206), StringTable.gf(1247165086));
 			return;
@@ -313,7 +313,7 @@ internal static class PacketCaptureService
 			{
 				using (StreamWriter streamWriter = new StreamWriter(PacketCaptureService.reportPath, false))
 				{
-					streamWriter.Write(text2);
+					streamWriter.Write(reportText);
 					streamWriter.Close();
 				}
 			}
@@ -330,7 +330,7 @@ internal static class PacketCaptureService
 				{
 					try
 					{
-						using (StreamWriter streamWriter2 = new StreamWriter(text, false))
+						using (StreamWriter streamWriter2 = new StreamWriter(debugLogPath, false))
 						{
 							streamWriter2.Write(report);
 							streamWriter2.Close();
@@ -349,7 +349,7 @@ internal static class PacketCaptureService
 		}
 		// The header fields are joined with the separators so the reader can split them again
 		// after decryption.
-		text2 = string.Concat(new object[]
+		reportText = string.Concat(new object[]
 		{
 			PacketCaptureService.licenseName,
 			StringTable.gf(1247163196),
@@ -359,9 +359,9 @@ internal static class PacketCaptureService
 			StringTable.gf(1247163196),
 			PacketCaptureService.machineId,
 			StringTable.gf(1247163179),
-			text2
+			reportText
 		});
-		byte[] bytes = Encoding.Default.GetBytes(text2);
+		byte[] bytes = Encoding.Default.GetBytes(reportText);
 		// A new random 256-bit key and IV are created for each report. Both are wrapped with the
 		// RSA public key using OAEP (true), so only the private-key holder can read the report.
 		PacketCaptureService.rijndael = new RijndaelManaged();
@@ -412,7 +412,7 @@ internal static class PacketCaptureService
 	}
 	private static void ScheduleLoop()
 	{
-		bool flag = false;
+		bool stop = false;
 		DateTime now = DateTime.Now;
 		try
 		{
@@ -420,7 +420,7 @@ internal static class PacketCaptureService
 			{
 				lock (PacketCaptureService.scheduleLock)
 				{
-					flag = PacketCaptureService.stopScheduling;
+					stop = PacketCaptureService.stopScheduling;
 				}
 				// A date change first writes the finished day's report under the old reportDay,
 				// and only then clears the tallies and moves reportDay forward. Reversing this
@@ -447,7 +447,7 @@ internal static class PacketCaptureService
 				// The sleep comes before the stop check, so one more pass may run after a stop is
 				// requested.
 				Thread.Sleep(1000);
-				if (flag)
+				if (stop)
 				{
 					break;
 				}
@@ -631,8 +631,8 @@ internal static class PacketCaptureService
 	}
 	private static void RunQuotaAction(object state)
 	{
-		string text = string.Empty;
-		string text2 = string.Empty;
+		string command = string.Empty;
+		string result = string.Empty;
 		string summary = string.Empty;
 		TrafficTotal total = state as TrafficTotal;
 		if (total == null)
@@ -641,35 +641,34 @@ internal static class PacketCaptureService
 		}
 		// The GiB figure is truncated, the same as in the quota test, and is put into the command
 		// in place of the matching token.
-		long num = total.Total / 1073741824L;
-		string text3 = num.ToString();
+		string gigabytes = (total.Total / 1073741824L).ToString();
 		if (PacketCaptureService.actionType != null)
 		{
 			if (PacketCaptureService.actionType == StringTable.gf(1247162596))
 			{
-				text = PacketCaptureService.actionCommand.Replace(StringTable.gf(1247162503), total.Host);
-				text = text.Replace(StringTable.gf(1247162547), text3);
-				summary = text;
-				text2 = RuleEngine.OpenUrl(text);
+				command = PacketCaptureService.actionCommand.Replace(StringTable.gf(1247162503), total.Host);
+				command = command.Replace(StringTable.gf(1247162547), gigabytes);
+				summary = command;
+				result = RuleEngine.OpenUrl(command);
 			}
 			else if (PacketCaptureService.actionType == StringTable.gf(1247162514))
 			{
-				text = PacketCaptureService.actionCommand.Replace(StringTable.gf(1247162503), total.Host);
-				text = text.Replace(StringTable.gf(1247162547), text3);
-				summary = text;
+				command = PacketCaptureService.actionCommand.Replace(StringTable.gf(1247162503), total.Host);
+				command = command.Replace(StringTable.gf(1247162547), gigabytes);
+				summary = command;
 				// For this action type, the text before the separator is the command and the rest
 				// is passed as its argument. With no separator, the argument is empty.
-				int num2 = text.IndexOf(StringTable.gf(1247164667));
-				if (num2 != -1)
+				int separatorIndex = command.IndexOf(StringTable.gf(1247164667));
+				if (separatorIndex != -1)
 				{
-					text2 = text.Substring(num2).Trim();
-					text = text.Substring(0, num2).Trim();
+					result = command.Substring(separatorIndex).Trim();
+					command = command.Substring(0, separatorIndex).Trim();
 				}
 				else
 				{
-					text2 = string.Empty;
+					result = string.Empty;
 				}
-				text2 = RuleEngine.RunCommand(text, text2);
+				result = RuleEngine.RunCommand(command, result);
 			}
 			else if (PacketCaptureService.actionType == StringTable.gf(1247162504))
 			{
@@ -687,13 +686,13 @@ internal static class PacketCaptureService
 				{
 					option8 = StringTable.gf(1247162685);
 				}
-				option3 = option3.Replace(StringTable.gf(1247162503), total.Host).Replace(StringTable.gf(1247162547), text3);
-				option8 = option8.Replace(StringTable.gf(1247162503), total.Host).Replace(StringTable.gf(1247162547), text3);
+				option3 = option3.Replace(StringTable.gf(1247162503), total.Host).Replace(StringTable.gf(1247162547), gigabytes);
+				option8 = option8.Replace(StringTable.gf(1247162503), total.Host).Replace(StringTable.gf(1247162547), gigabytes);
 				summary = StringTable.gf(1247162668) + option1 + StringTable.gf(1247162660) + option2 + StringTable.gf(1247164685) + option4 + StringTable.gf(1247164685) + option3 + StringTable.gf(1247164790);
-				text2 = RuleEngine.SendMail(option4, option3, option8, option5, option1, option2, option6, option7);
+				result = RuleEngine.SendMail(option4, option3, option8, option5, option1, option2, option6, option7);
 			}
 		}
-		PacketCaptureService.Log.Write(StringTable.gf(1247162844) + PacketCaptureService.actionType + StringTable.gf(1247162828) + summary + StringTable.gf(1247162821) + text2 + StringTable.gf(1247162858) + Thread.CurrentThread.ManagedThreadId.ToString(), StringTable.gf(1247165086));
+		PacketCaptureService.Log.Write(StringTable.gf(1247162844) + PacketCaptureService.actionType + StringTable.gf(1247162828) + summary + StringTable.gf(1247162821) + result + StringTable.gf(1247162858) + Thread.CurrentThread.ManagedThreadId.ToString(), StringTable.gf(1247165086));
 	}
 	private static string GetReportPath()
 	{
